@@ -1,0 +1,13 @@
+using OpenCvSharp;
+
+namespace BriteRia.Clips.Core;
+
+/// <summary>Where detection asks which profile applies: one set per video, read once.</summary>
+public interface IDetectionSource
+{
+    /// <summary>
+    /// Called with the video's frame width and height in pixels.
+    /// </summary>
+    DetectionProfile Get(int width, int height);
+    string LastError { get; }
+}
