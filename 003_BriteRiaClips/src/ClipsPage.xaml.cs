@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
@@ -576,10 +577,10 @@ public partial class ClipsPage
         Progress.Value = 0;
         Progress.Visibility = Visibility.Visible;
         Status.Text = Loc.Plural("plural.montage_building", clips.Count);
-        Montage.Build(_win, clips.Select(c => new Cut(c, 0, double.MaxValue, null)).ToList(), outPath, explain: false,
+        Montage.Build(_win, clips.Select(c => new Cut(c, 0, double.MaxValue, null)).ToList(), outPath, finishFirst: false,
             (p, text) => { Progress.Value = p * 100; Status.Text = text; },
             (ok, _) => { MontageBtn.IsEnabled = true; Progress.Visibility = Visibility.Collapsed; if (ok) Status.Text = Loc.T("montage.done", outPath); else SelectionUi(); },
-            "montage", reveal: true);
+            "montage", attended: true);
     }
 
     /// Transient status line; null restores the normal one.

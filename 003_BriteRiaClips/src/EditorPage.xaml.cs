@@ -795,8 +795,8 @@ public partial class EditorPage : System.Windows.Controls.UserControl
         Busy(true, Loc.Plural("plural.montage_building", cuts.Count));
         Progress.IsIndeterminate = false;
         Progress.Value = 0;
-        Montage.Build(_win, cuts, outPath, makePublish: true,
+        Montage.Build(_win, cuts, outPath, finishFirst: true,
             (p, text) => { Progress.Value = p * 100; Status.Text = text; },
-            (ok, _) => Busy(false, ok ? Loc.T("montage.done", outPath) : ""), label: "editor-montage", hidden: true);
+            (ok, _) => Busy(false, ok ? Loc.T("montage.done", outPath) : ""), name: "editor-montage", attended: true);
     }
 }

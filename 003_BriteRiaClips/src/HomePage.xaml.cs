@@ -286,7 +286,7 @@ public partial class HomePage : UserControl
             dot = Res("Down");
             text = s.ManualClips ? Loc.T("home.text.recording", size, s.Hotkey, s.ManualSecs) : Loc.T("home.text.recording_auto", size);
         }
-        else if (state == RecState.Starting && detail == Loc.T("state.restarting"))
+        else if (state == RecState.Waiting && detail == Loc.T("state.restarting"))
         {
             head = Loc.T("home.head.restarting"); tipWord = Loc.T("tray.tip.restarting"); dot = Res("Warn");
             text = Loc.T("home.text.restarting");
@@ -296,7 +296,7 @@ public partial class HomePage : UserControl
             head = Loc.T("home.head.stopping"); tipWord = Loc.T("tray.tip.stopping"); dot = Res("Warn");
             text = Loc.T("home.text.stopping");
         }
-        else if (state == RecState.Starting)
+        else if (state == RecState.Waiting)
         {
             head = Loc.T("home.head.waiting"); tipWord = Loc.T("tray.tip.waiting"); dot = Res("Up");
             text = Loc.T("home.text.waiting");

@@ -1020,7 +1020,7 @@ public partial class MainWindow : Window
     /// </summary>
     public bool PcBusy =>
         SnapshotMode || _gameAlive || Ctl.Recording ||
-        Ctl.State == RecState.Buffering;
+        Ctl.State == RecState.Stopping;
 
     void CheckGame()
     {
@@ -1323,8 +1323,8 @@ public partial class MainWindow : Window
         var color = state switch
         {
             RecState.Recording => "#FFFB7185",
-            RecState.Saved => "#FF34D399",
-            RecState.Buffering => "#FFF5B748",
+            RecState.Waiting => "#FF34D399",
+            RecState.Stopping => "#FFF5B748",
             _ => null,
         };
         _tray.Icon = TrayIcon(color);

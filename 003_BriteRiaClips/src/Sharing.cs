@@ -70,7 +70,7 @@ public static class Sharing {
                     if (!MarkedCopy.Needed(s, c)) { paths.Add(c.Path); continue; }
                     try {
                         // Wait until the finisher is done with this clip.
-                        while (finish.StateOf(c).p != null) Thread.Sleep(100);
+                        while (finish.StateOf(c).Progress != null) Thread.Sleep(100);
                         // done0 is fixed per clip because progress posts run later. For example,
                         // the 2nd of 3 clips at f = 0.5 shows 100·1.5/3 = 50%.
                         int done0 = done;
@@ -181,7 +181,7 @@ public static class Sharing {
                             // Worked example: job idx 2 of 4 at v = 0.5 gives 100·2.5/4 = 62.5%.
                             progress(100.0 * (idx + v) / jobs.Count);
                             status(Loc.T("export.progress", idx + 1, jobs.Count, v * 100));
-                        })), vertMoney: money);
+                        })), money: money);
                     if (ok) {
                         made.Add(dest);
                         // The export list…

@@ -125,9 +125,9 @@ public partial class SupportPage : UserControl
         void Paint(SupportResult r, List<SupportTicket> list)
         {
             if (gen != _listGen) return;                                    // superseded or reset
-            if (r == SupportResult.Unauthorized) { _win.Account.SignedOutBySite(token); return; }
+            if (r == SupportResult.SignedOut) { _win.Account.SignedOutBySite(token); return; }
             // On failure an already shown list stays as it was; the error replaces only an empty
-            // one. The continuation still runs, but not after Unauthorized or a superseded load.
+            // one. The continuation still runs, but not after SignedOut or a superseded load.
             if (r != SupportResult.Ok) { if (_tickets.Count == 0) SetListState(Support.ErrorText(r)); }
             else FillList(list, _openId);
             then?.Invoke();
@@ -186,7 +186,7 @@ public partial class SupportPage : UserControl
         void Paint(SupportResult r, SupportTicket? t, List<SupportMessage> msgs)
         {
             if (Stale()) return;                                             // the user opened another ticket
-            if (r == SupportResult.Unauthorized) { _win.Account.SignedOutBySite(token); return; }
+            if (r == SupportResult.SignedOut) { _win.Account.SignedOutBySite(token); return; }
             // The ticket is gone home-side, so drop back to compose and show the error there.
             if (r == SupportResult.NotFound) { _openId = null; StartNew(); Status(NewStatus, Support.ErrorText(r), true); return; }
             // Other failures keep the thread head and report under the reply box.
@@ -254,9 +254,9 @@ public partial class SupportPage : UserControl
 
         void Created(SupportResult r, SupportTicket? t)
         {
-            // Re-enables the buttons on every outcome, Unauthorized included.
+            // Re-enables the buttons on every outcome, SignedOut included.
             SetSending(false);
-            if (r == SupportResult.Unauthorized) { _win.Account.SignedOutBySite(token); return; }
+            if (r == SupportResult.SignedOut) { _win.Account.SignedOutBySite(token); return; }
             if (r != SupportResult.Ok || t is null) { Status(NewStatus, Support.ErrorText(r), true); return; }
             Log.Info($"support ticket {t.Id} sent ({category}{(attach ? ", log attached" : "")})");
             SubjectBox.Clear(); BodyBox.Clear(); NewStatus.Text = "";
@@ -292,7 +292,7 @@ public partial class SupportPage : UserControl
         void Sent(SupportResult r)
         {
             SetSending(false);
-            if (r == SupportResult.Unauthorized) { _win.Account.SignedOutBySite(token); return; }
+            if (r == SupportResult.SignedOut) { _win.Account.SignedOutBySite(token); return; }
             if (r != SupportResult.Ok) { Status(ReplyStatus, Support.ErrorText(r), true); return; }
             // A different ticket may be open by now; its reply box is left untouched.
             if (_openId == id) ReplyBox.Clear();
