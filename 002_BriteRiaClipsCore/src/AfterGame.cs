@@ -186,13 +186,13 @@ public sealed class AfterGame
             // Promote only what the cut wrote.
             if (Recorder.Cut(_s, m.Pinned, m.BaseT, m.Shift, m.Titles,
                     m.Start, m.End, raw, tmp,
-                    withOverlay: !finish) is not null)
+                    faststart: !finish) is not null)
             {
                 File.Move(raw, path, overwrite: true);
                 // The timestamp is in Unix seconds with a fraction, e.g. 12345678 ms gives
                 // 12345.678. A DateTime of unspecified kind is taken as local time.
                 var clip = m.Lib.Add(_s, path, "MANUAL", 0, "manual", [],
-                    new ClipTools.Made(false, Died: m.Marked),
+                    new ClipTools.Made(false, Watermarked: m.Marked),
                     m.Session, null, finish,
                     new DateTimeOffset(m.At).ToUnixTimeMilliseconds() / 1000.0,
                     m.GameFocused);

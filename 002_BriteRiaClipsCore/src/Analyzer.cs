@@ -134,7 +134,7 @@ public static class Analyzer
 						if (time < rd.Start + KillCaption.ReadAfter[rd.Waited]) continue;  // the next station isn't even due yet
 						using var crop = new Mat(gray, rd.Band);
 						var v = KillCaption.Decide(caption.Judge(caption.ReadLines(crop, h), rd.Crest), rd.Waited);
-						if (v == KillCaption.Verdict.Wait)
+						if (v == KillCaption.Verdict.Unknown)
 						{
 							// Still undecided, so it moves to its next station, which is due
 							// later.
@@ -218,7 +218,7 @@ public static class Analyzer
 			if (ClipTools.CutFromFile(s, path, e.Start, e.End, dest))
 			{
 				lib.Add(s, dest, e.Tag, e.Kills, "file",
-					e.KillTimes.Select(k => k - e.Start).ToList(), new ClipTools.Made(Reencode: s.ClipFormat != "original", Marked: s.MarkClips),
+					e.KillTimes.Select(k => k - e.Start).ToList(), new ClipTools.Made(Compressed: s.ClipFormat != "original", Watermarked: s.MarkClips),
 					session, profile == null ? null : Weapons.ReadKills(s, profile, path, e.KillTimes),
 					assists: e.AssistTimes.Count);
 				added++;

@@ -252,7 +252,7 @@ public static class ClipTools
     /// </summary>
     public static (bool, string) BuildMontage(Settings s, List<Clip> clips, string outPath, bool fade,
         Action<double, int>? progress = null) =>
-        BuildMontage(s, clips.Select(c => new Cut(c)).ToList(), outPath, fade, progress);
+        BuildMontage(s, clips.Select(c => new Cut(c, 0, c.Duration)).ToList(), outPath, fade, progress);
 
     /// <summary>
     /// Join cuts into outPath. Each part is encoded on its own first, so a part that fails gets

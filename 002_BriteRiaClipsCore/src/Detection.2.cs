@@ -18,25 +18,6 @@ public sealed class Detector
     public static readonly double[] CoarseScales =
         Enumerable.Range(0, 17).Select(i => Math.Round(0.6 + 0.1 * i, 2)).ToArray();
 
-    public sealed class Hit
-    {
-        /// <summary>Match confidence (TM_CCOEFF_NORMED).</summary>
-        public readonly double Score;
-        /// <summary>Box origin within its search ROI, in ROI pixels.</summary>
-        public readonly int X, Y, W, H;
-
-        public Hit(int x, int y, int w, int h, double score)
-        {
-            X = x; Y = y; W = w; H = h; Score = score;
-        }
-    }
-
-    /// <summary>
-    /// Scale is the scale the hits came from. After a successful sweep it can differ from the Scale
-    /// property until the votes adopt it.
-    /// </summary>
-    public readonly record struct Detection(int Count, double Best, List<Hit> Found, double Scale);
-
     private readonly List<Mat> _templates;
     private readonly double _threshold;
     private readonly double _minScale;

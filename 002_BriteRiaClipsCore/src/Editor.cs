@@ -134,7 +134,7 @@ public static class Editor
         // new clip is marked watermarked if either the source or the cut has it.
         bool wm = s.Watermark && !src.Watermarked;
         if (!ClipTools.Encode(s, src.Path, path, "original", cut.In, end - cut.In,
-                watermark: wm, makeThumb: true, audio: cut.Audio))
+                watermark: wm, exact: true, pick: cut.Audio))
             return null;
         // The kill details follow the kills kept in the range; a kill without one gets an empty entry.
         var kept = src.Hits;

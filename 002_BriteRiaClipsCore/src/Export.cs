@@ -228,13 +228,13 @@ public static class Export
         var wm = watermark ? (vertical ? Watermark.ForVertical(s, plan.Width, plan.Height) : Watermark.For(s, plan.Width, plan.Height)) : null;
         // The watermark image is input 1, added through inputs below.
         string graph = wm == null ? chain + ",format=yuv420p[v]"
-            : chain + $"[v0];{wm.Overlay("v0", 1, "v1", matrix)};[v1]format=yuv420p[v]";
+            : chain + $"[v0];{wm.Overlay("v0", 1, "v1", matrix, false)};[v1]format=yuv420p[v]";
 
         List<string> maps = info.HasAudio ? ["-map", "0:a:0"] : [];
         // A chosen mix replaces the default first audio stream.
         if (info.HasAudio && AudioPick.Streams(info.Audio, pick) is { } pn)
         {
-            graph += ";" + ClipTools.MixGraph(pn);
+            graph += ";" + ClipTools.MixGraph(pn, "amix");
             maps = ["-map", "[amix]"];
         }
         List<string> aenc = info.HasAudio ? ["-c:a", "aac", "-b:a", $"{plan.AudioKbps}k", "-ac", "2", "-ar", "48000"] : [];

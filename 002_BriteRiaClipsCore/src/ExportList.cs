@@ -195,7 +195,7 @@ public sealed class ExportList
         var r = Ff.Run(s.Ffmpeg, ["-hide_banner", "-loglevel", "error", "-y", "-threads", "1",
             "-ss", Ff.Inv(at, 2), "-i", e.Path, "-frames:v", "1",
             "-vf", e.Vertical ? "scale=320:-2" : "scale=-2:320", "-q:v", "4", final],
-            timeoutSec: 30, cancel: cancel);
+            timeoutS: 30, cancel: cancel);
         var ok = r.ExitCode == 0 && File.Exists(final);
         lock (_gate) { // same race as Delete: the window thread iterates this List<>
             if (ok)

@@ -133,4 +133,6 @@ public static class FfmpegSetup {
             return false; // no such process
         }
     }
+
+    public static string? Install() => throw new NotImplementedException(); // placeholder until its issue is done
 }

@@ -725,4 +725,11 @@ public sealed class Library
         t = t.Trim(' ', '.');
         return t.Length > 0 ? t : "session";
     }
+
+    public void Remove(Clip clip, bool deleteFile) => throw new NotImplementedException(); // placeholder until its issue is done
+
+
+
+
+    public int ImportFrom(string oldClipsDir) => throw new NotImplementedException(); // placeholder until its issue is done
 }

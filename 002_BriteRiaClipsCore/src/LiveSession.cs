@@ -311,7 +311,7 @@ public sealed class LiveSession
         }
         // With no current event this resets to 0, so the next event's kills are counted from its
         // first.
-        _lastKills = cur?.Kills ?? 0;
+        _lastKills = tracker.Current?.Kills ?? 0;
         CutForReads(full, n);
 
         // Only when someone is watching, and every other frame: encoding a downscaled
@@ -393,7 +393,7 @@ public sealed class LiveSession
                     var verdict = KillCaption.Decide(cap.Judge(lines, skull), i);
                     // An undecided read leaves Checked unset, so the next caption frame tries
                     // again.
-                    if (verdict == KillCaption.Verdict.Undecided) return;
+                    if (verdict == KillCaption.Verdict.Unknown) return;
                     r.Rejected = verdict == KillCaption.Verdict.Reject;
                     if (r.Rejected)
                         Log.Info($"kill caption read {i + 1} at +{KillCaption.ReadAfter[i]:F1}s: " +
@@ -554,7 +554,7 @@ public sealed class LiveSession
         bool marked = Rec.Marked;
         bool finish = ClipTools.NeedsFinish(_s, marked);
         // The returned value is the clip's actual start, so kill times are made relative to it.
-        if (Rec.SaveClip(ev.Start, ev.End, raw, block ? 3 : 15, withAudio: !finish) is not { } start)
+        if (Rec.SaveClip(ev.Start, ev.End, raw, block ? 3 : 15, faststart: !finish) is not { } start)
         {
             LogMsg?.Invoke(Loc.T("log.clip_failed"), "err");
             return;
@@ -563,8 +563,8 @@ public sealed class LiveSession
         var clip = _lib.Add(_s, tmp, ev.Tag, ev.Kills, "live",
                             ev.KillTimes.Select(k => k - start).ToList(),
                             new ClipTools.Made(false, marked), SessionId,
-                            hits: _quiet ? null : ev.Hits(CaptionLimit), finished: finish,
-                            focused: Focused(start, ev.End), assists: ev.AssistTimes.Count);
+                            hits: _quiet ? null : ev.Hits(CaptionLimit), pending: finish,
+                            gameFocused: Focused(start, ev.End), assists: ev.AssistTimes.Count);
         // Reads go to the after-game pass only when every kill has one.
         if (_quiet) lock (ev.Reads)
             if (ev.Reads.Count == ev.Kills) _after!.AddReads(_lib, clip, ev.Reads.ToList(), _height, _profile?.KillFeed);
@@ -598,8 +598,8 @@ public sealed class LiveSession
         // reaches 100.81.
         var pin = r.Pin(start, stop + Math.Max(0, shift ?? 0) + .01);
         _after.AddBookmark(new AfterGame.Bookmark(pin, baseT, shift, titles,
-            startSrc: start, endSrc: stop, _lib, SessionId, DateTime.Now,
-            focused: Focused(start, end), marked: Rec.Marked));
+            Start: start, End: stop, _lib, SessionId, DateTime.Now,
+            GameFocused: Focused(start, end), Marked: Rec.Marked));
         LogMsg?.Invoke(Loc.T("log.bookmark_saved", _s.ManualSecs), "ok");
         return true;
     }
@@ -644,10 +644,10 @@ public sealed class LiveSession
                     var tmpDir = Path.Combine(Paths.DataDir, "ram_tmp");
                     Directory.CreateDirectory(tmpDir);
                     saved = Recorder.Cut(_s, p.Pin, p.BaseT, p.Shift, p.Titles, p.Start, p.End, raw, tmpDir,
-                                         withAudio: !finish);
+                                         faststart: !finish);
                 }
                 else
-                    saved = Rec.SaveClip(start, end, raw, 15, withAudio: !finish);
+                    saved = Rec.SaveClip(start, end, raw, 15, faststart: !finish);
                 // What the sidecar is told, like the write above, has to be the time it was cut from.
                 var focused = kept is { } k ? Focused(k.Start, k.End)
                             : saved is { } sv ? Focused(sv, end) : null;
@@ -656,7 +656,7 @@ public sealed class LiveSession
                     File.Move(raw, tmp, overwrite: true);
                     var clip = _lib.Add(_s, tmp, "DEATH", 0, "death", new List<double>(),
                                         new ClipTools.Made(false, marked), SessionId,
-                                        finished: finish, focused: focused);
+                                        pending: finish, gameFocused: focused);
                     ClipSaved?.Invoke(clip);
                     LogMsg?.Invoke(Loc.T("log.death_saved"), "ok");
                 }
@@ -687,12 +687,12 @@ public sealed class LiveSession
                                    "." + Path.GetFileNameWithoutExtension(tmp) + ".raw.mp4");
             bool marked = Rec.Marked;
             bool finish = ClipTools.NeedsFinish(_s, marked);
-            if (Rec.SaveClip(start, stop, raw, 15, withAudio: !finish) is { } spmk)
+            if (Rec.SaveClip(start, stop, raw, 15, faststart: !finish) is { } spmk)
             {
                 File.Move(raw, tmp, overwrite: true);
                 var clip = _lib.Add(_s, tmp, "MANUAL", 0, "manual", new List<double>(),
                                     new ClipTools.Made(false, marked), SessionId,
-                                    finished: finish, focused: Focused(start, stop));
+                                    pending: finish, gameFocused: Focused(start, stop));
                 ClipSaved?.Invoke(clip);
                 LogMsg?.Invoke(Loc.T("log.manual_saved", _s.ManualSecs), "ok");
             }

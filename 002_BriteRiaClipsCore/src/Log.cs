@@ -20,4 +20,37 @@ public static partial class Log
     /// The exception's full text goes on the next line.
     /// </summary>
     public static void Error(string msg, Exception ex = null) => Write("ERROR", ex == null ? msg : $"{msg}\n{ex}");
+
+    /// <summary>
+    /// Appends one timestamped line; past MaxBytes the file is rolled over to log.old.txt. Never
+    /// throws.
+    /// </summary>
+    private static void Write(string level, string msg)
+    {
+        lock (Gate)
+        {
+            try
+            {
+                if (_fs != null && _fs.Length > MaxBytes)
+                {
+                    _w.Dispose();
+                    _fs = null;
+                    File.Move(Paths.LogFile, Path.ChangeExtension(Paths.LogFile, ".old.txt"), true);
+                }
+                if (_fs == null)
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(Paths.LogFile)!);
+                    // Shared so Support.LogTail can read it while it is written.
+                    _fs = new FileStream(Paths.LogFile, FileMode.Append, FileAccess.Write,
+                        FileShare.ReadWrite | FileShare.Delete);
+                    _w = new StreamWriter(_fs) { AutoFlush = true };
+                }
+                _w.WriteLine($"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {level} {msg}");
+            }
+            catch (Exception)
+            {
+                _fs = null;
+            }
+        }
+    }
 }

@@ -44,6 +44,8 @@ public sealed record MarkDesign(int Version, string? Logo, string? LogoSha256, s
     /// </summary>
     public bool Stacked => Lines?.Items is { Count: > 0 };
 
+    public static MarkDesign? Parse(JsonNode? j) => throw new NotImplementedException(); // placeholder until its issue is done
+
     /// <summary>The default MaxWidth.</summary>
     public const double DefaultMaxWidth = 0.229;
 

@@ -91,4 +91,6 @@ public sealed record BradafenLink(
 
     // The reconnect link, or the profile link when none is set.
     public string ReconnectTarget => ReconnectUrl is { Length: > 0 } r ? r : LinkUrl;
+
+    public static BradafenLink? Parse(JsonNode? j) => throw new NotImplementedException(); // placeholder until its issue is done
 }

@@ -590,7 +590,7 @@ public sealed partial class Recorder(Settings s, int outputIdx, nint hmonitor, s
          args.AddRange(["-t", Ff.Inv(end - segT, 3), "-avoid_negative_ts", "make_zero"]);
          // faststart moves the index to the front of the file
          if (faststart) args.AddRange(["-movflags", "+faststart"]);
-         var r = Ff.Run(s.Ffmpeg, [.. args, outPath], timeout: 60);
+         var r = Ff.Run(s.Ffmpeg, [.. args, outPath], timeoutS: 60);
          // A zero-length output counts as a failure even with exit code 0.
          var ok = r.ExitCode == 0 && File.Exists(outPath) && new FileInfo(outPath).Length > 0;
          // This takes the last 500 characters of stderr, or all of it when shorter.

@@ -18,8 +18,8 @@ public static class Recount
 
         var assists = 0;
         List<KillEvent> events;
-        try { events = Analyzer.Scan(s, source, c.Path, progress: (_, _) => { },
-            shouldStop: shouldStop, assists: n => assists = n, fixup: true); }
+        try { events = Analyzer.Scan(s, source, c.Path, onProgress: (_, _) => { },
+            shouldStop: shouldStop, assists: n => assists = n, lowPriority: true); }
         catch (DetectionUnavailableException) { return new(Result.NoProfile, null, 0); }
         catch (Exception ex) when (ex is IOException or InvalidDataException or InvalidOperationException)
         { Log.Warn($"recount {Path.GetFileName(c.Path)}: {ex.Message}"); return new(Result.Done, null, 0, "unreadable"); }
@@ -44,7 +44,7 @@ public static class Recount
         var o = Check(s, source, c, shouldStop);
         if (o.Result != Result.Done) return o.Result;
         // No usable offsets: the clip is marked recounted, and no assists are added.
-        if (o.Offsets is not { } offsets) { lib.SetRecounted(c, null, null); return Result.Done; }
+        if (o.Offsets is not { } offsets) { lib.SetRecounted(c, null, null, null); return Result.Done; }
 
         lib.SetRecounted(c, offsets.Count, offsets, Matched(c, offsets));
         // Assists are credited only when the count was lowered, and never to a clip with an empty

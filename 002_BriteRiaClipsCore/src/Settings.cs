@@ -17,32 +17,32 @@ public sealed class Settings
 
     public static readonly string[] GameExes=["BradafenClient-Win64-Shipping.exe"];
 
-    public string Ffmpeg { get; set; }
+    public string Ffmpeg { get; set; } = "";
     public bool AutoRecord { get; set; }
     /// <summary>
     /// Maps the "game_exes" key onto GameExesList, which is itself kept out of the JSON.
     /// </summary>
     [JsonPropertyName("game_exes")]
     public List<string> GameExesJson { get => GameExesList; set => GameExesList=value; }
-    [JsonIgnore] public List<string> GameExesList {get;set;}
-    public int Monitor { get; set; }
-    public int Fps { get; set; }
-    public string Capture { get; set; }
-    public string BufferMode { get; set; }
-    public string BufferDir { get; set; }
-    public string Encoder { get; set; }
-    public int Quality { get; set; }
+    [JsonIgnore] public List<string> GameExesList {get;set;} = GameExes.ToList();
+    public int Monitor { get; set; } = -1;
+    public int Fps { get; set; } = 60;
+    public string Capture { get; set; } = "wgc";
+    public string BufferMode { get; set; } = "ram";
+    public string BufferDir { get; set; } = "";
+    public string Encoder { get; set; } = "h264_mf";
+    public int Quality { get; set; } = 21;
     public bool Audio { get; set; }
-    public string AudioDevice { get; set; }
+    public string AudioDevice { get; set; } = "";
     public bool RecordMic { get; set; }
     public bool SaveSounds { get; set; }
-    public string MicDevice { get; set; }
+    public string MicDevice { get; set; } = "";
     public bool MixGame { get; set; }
     public bool MixSystem { get; set; }
     public bool MixMic { get; set; }
     public int AudioOffsetMs { get; set; }
 
-    public string ClipLength { get; set; }
+    public string ClipLength { get; set; } = "normal";
     /// <summary>
     /// Seconds kept before and after an event: "normal" gives 6 s before and 4.5 s after.
     /// </summary>
@@ -50,21 +50,21 @@ public sealed class Settings
     {
         ["short"]=(4,4), ["normal"]=(6,4.5), ["long"]=(10,6),
     };
-    public string ClipsDir { get; set; }
+    public string ClipsDir { get; set; } = Paths.DefaultClipsDir;
     public double BeforeS { get; set; }
     public double AfterS { get; set; }
-    public double MergeGapS { get; set; }
-    public double ManualSecs { get; set; }
+    public double MergeGapS { get; set; } = 5;
+    public double ManualSecs { get; set; } = 30;
     public bool ManualClips { get; set; }
-    public string Hotkey { get; set; }
-    public string BookmarkHotkey { get; set; }
+    public string Hotkey { get; set; } = "F8";
+    public string BookmarkHotkey { get; set; } = "F9";
     public bool QuietFeed { get; set; }
     public bool RecordAssists { get; set; }
     public bool DeathClips { get; set; }
-    public string ClipFormat { get; set; }
+    public string ClipFormat { get; set; } = "";
     public double FeedIconX { get; set; }
     public bool Watermark { get; set; }
-    public string WatermarkWhen { get; set; }
+    public string WatermarkWhen { get; set; } = "record";
     public bool WatermarkNick { get; set; }
     /// <summary>
     /// Normalize limits WatermarkWhen to "record", "export" or "game", so exactly one of these two
@@ -73,15 +73,15 @@ public sealed class Settings
     [JsonIgnore] public bool MarkClips => Watermark && WatermarkWhen=="game";
     [JsonIgnore] public bool MarkCopies => Watermark && WatermarkWhen!="game";
     public bool DiskLimit { get; set; }
-    public double DiskLimitGb { get; set; }
-    public string DiskLimitMode { get; set; }
+    public double DiskLimitGb { get; set; } = 50;
+    public string DiskLimitMode { get; set; } = "delete";
     public bool VerticalMoney { get; set; }
-    public List<double> Roi { get; set; }
-    public double Threshold { get; set; }
-    public int ConfirmFrames { get; set; }
-    public List<string> Templates { get; set; }
-    public int TemplateRefHeight { get; set; }
-    public Dictionary<string,double> Scales { get; set; }
+    public List<double> Roi { get; set; } = [0.30,0.25,0.40,0.55];
+    public double Threshold { get; set; } = 0.86;
+    public int ConfirmFrames { get; set; } = 2;
+    public List<string> Templates { get; set; } = [];
+    public int TemplateRefHeight { get; set; } = 1440;
+    public Dictionary<string,double> Scales { get; set; } = [];
 
     /// <summary>
     /// Keys are heights as strings, e.g. "1080". A zero or negative scale counts as unknown.
@@ -89,10 +89,10 @@ public sealed class Settings
     public double? KnownScale(int height)=>Scales.TryGetValue(height.ToString(),out var v)&&v>0 ? v : null;
     public bool MontageFade { get; set; }
     public bool Notify { get; set; }
-    public string BradafenNotifiedSince { get; set; }
-    public string UpdateNotifiedVersion { get; set; }
+    public string BradafenNotifiedSince { get; set; } = "";
+    public string UpdateNotifiedVersion { get; set; } = "";
     public int SupportNotifiedUnread { get; set; }
-    public string UiLanguage { get; set; }
+    public string UiLanguage { get; set; } = "";
 
     [JsonIgnore] public string Ffprobe
     {

@@ -102,9 +102,9 @@ public sealed class SiteApi
     {
         var (code, json, err) = Send(HttpMethod.Post, "/api/clips/token",
             body: new JsonObject { ["device_code"] = deviceCode });
-        // Granted needs both a 200 and an access_token. The player is optional.
+        // Approved needs both a 200 and an access_token. The player is optional.
         if (code == HttpStatusCode.OK && json?["access_token"] is { } tok)
-            return (PollState.Granted, (string)tok!,
+            return (PollState.Approved, (string)tok!,
                 json["player"] is { } pl ? JsonSerializer.Deserialize<Player>(pl) : null);
         var e = err;
         // err is "" for any answer below 400. A 200 without access_token therefore falls through
@@ -516,12 +516,12 @@ public sealed class SiteApi
             Scales = scales, Source = "site",
             Id = (int?)j["id"] ?? 0, Version = (int?)j["version"] ?? 0,
             Name = (string?)j["name"] ?? "",
+            MinHeight = (int?)j["min_height"],
+            MaxHeight = (int?)j["max_height"],
+            IsDefault = (bool?)j["is_default"] ?? false,
+            KillFeed = j["killfeed"] is JsonObject kf ? KillFeedSpec.Parse(kf) : null,
+            HudWeapon = j["hud_weapon"] is JsonObject hw ? HudWeaponArea.Parse(hw) : null,
         };
-        p.MinHeight = (int?)j["min_height"];
-        p.MaxHeight = (int?)j["max_height"];
-        p.IsDefault = (bool?)j["is_default"] ?? false;
-        p.KillFeed = j["killfeed"] is JsonObject kf ? KillFeedSpec.Parse(kf) : null;
-        p.HudWeapon = j["hud_weapon"] is JsonObject hw ? HudWeaponArea.Parse(hw) : null;
         return p;
     }
 

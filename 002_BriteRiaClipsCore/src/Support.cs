@@ -32,6 +32,8 @@ public sealed record SupportTicket(
     public const string Open     = "open";
     public const string Answered = "answered";
     public const string Closed   = "closed";
+
+    public static SupportTicket? Parse(JsonNode? j) => throw new NotImplementedException(); // placeholder until its issue is done
 }
 
 /// <summary>
