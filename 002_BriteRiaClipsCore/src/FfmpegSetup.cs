@@ -134,5 +134,57 @@ public static class FfmpegSetup {
         }
     }
 
-    public static string? Install() => throw new NotImplementedException(); // placeholder until its issue is done
+    /// <summary>Unpacks the embedded build into Dir and returns the installed ffmpeg.exe; null
+    /// when there is no pack, it fails its checksum, or the unpack fails. Files a user already
+    /// put in Dir are kept, not overwritten.</summary>
+    public static string? Install() {
+        lock (Gate) {
+            using Stream? pack = OpenPack();
+            if (pack is null) {
+                return null;
+            }
+            string hash = Convert.ToHexString(SHA256.HashData(pack));
+            if (!hash.Equals(Sha256, StringComparison.OrdinalIgnoreCase)) {
+                Log.Warn($"ffmpeg: embedded pack checksum {hash} does not match, not installed");
+                return null;
+            }
+            pack.Position = 0;
+            // the pid in the name is what RemoveOld reads to leave a live unpack alone
+            string tmp = Path.Combine(Root, $"{Build}.unpacking-{Environment.ProcessId}");
+            try {
+                if (Directory.Exists(tmp)) {
+                    Directory.Delete(tmp, recursive: true);
+                }
+                ZipFile.ExtractToDirectory(pack, tmp);
+                List<string> files = Directory.EnumerateFiles(tmp, "*", SearchOption.AllDirectories).ToList();
+                // "relative/path length", one line per file: the format Installed reads
+                File.WriteAllLines(Path.Combine(tmp, "files.txt"), files.Select(f =>
+                    $"{Path.GetRelativePath(tmp, f).Replace('\\', '/')} {new FileInfo(f).Length}"));
+                Directory.CreateDirectory(Dir);
+                foreach (string f in files) {
+                    string dest = Path.Combine(Dir, Path.GetRelativePath(tmp, f));
+                    if (File.Exists(dest)) {
+                        continue;
+                    }
+                    Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
+                    File.Move(f, dest);
+                }
+                // the manifest goes in last, so an unpack cut short never reads as installed
+                File.Move(Path.Combine(tmp, "files.txt"), Manifest, overwrite: true);
+                Log.Info($"ffmpeg: unpacked {Build}");
+            } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException) {
+                Log.Warn("ffmpeg: unpack failed: " + ex.Message);
+                return null;
+            } finally {
+                try {
+                    if (Directory.Exists(tmp)) {
+                        Directory.Delete(tmp, recursive: true);
+                    }
+                } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) {
+                    // left for RemoveOld once this process is gone
+                }
+            }
+            return Installed;
+        }
+    }
 }

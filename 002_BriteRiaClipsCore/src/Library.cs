@@ -731,5 +731,34 @@ public sealed class Library
 
 
 
-    public int ImportFrom(string oldClipsDir) => throw new NotImplementedException(); // placeholder until its issue is done
+    /// <summary>Takes over the old KillClipper library: its library.json records whose files exist and
+    /// whose ids are new here are added as they are (the files stay where they are). Returns how many.</summary>
+    public int ImportFrom(string oldClipsDir)
+    {
+        string old = Path.Combine(oldClipsDir, "library.json");
+        if (!File.Exists(old))
+        {
+            return 0;
+        }
+
+        List<Clip>? loaded = Read(old, out Exception? error);
+        if (loaded == null)
+        {
+            Log.Warn("KillClipper library unreadable, nothing imported: " + error?.Message);
+            return 0;
+        }
+
+        lock (Gate)
+        {
+            HashSet<string> have = _clips.Concat(_offline).Select(c => c.Id).ToHashSet();
+            List<Clip> added = loaded.Where(c => File.Exists(c.Path) && have.Add(c.Id)).ToList();
+            if (added.Count > 0)
+            {
+                _clips = _clips.Concat(added).OrderByDescending(c => c.Created).ToList();
+                Save();
+            }
+
+            return added.Count;
+        }
+    }
 }

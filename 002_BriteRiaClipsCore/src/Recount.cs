@@ -5,7 +5,8 @@ public static class Recount
 {
     public static readonly double FixedAt = new DateTimeOffset(2026, 12, 6, 7, 45, 0, TimeSpan.Zero).ToUnixTimeSeconds();  // 2026-12-06 07:45:00 UTC
 
-    public enum Result { Done, Stopped, NoProfile }
+    /// <summary>Later: the scan was cut short (the PC became busy), so retry this clip later.</summary>
+    public enum Result { Done, Stopped, NoProfile, Later }
 
     /// <summary>What a recount turned up. Offsets null means the rescan has nothing useful and the stored count stands.</summary>
     public sealed record Outcome(Result Result, List<double>? Offsets, int Assists, string? Note = null);
@@ -23,9 +24,9 @@ public static class Recount
         catch (DetectionUnavailableException) { return new(Result.NoProfile, null, 0); }
         catch (Exception ex) when (ex is IOException or InvalidDataException or InvalidOperationException)
         { Log.Warn($"recount {Path.GetFileName(c.Path)}: {ex.Message}"); return new(Result.Done, null, 0, "unreadable"); }
-        // Checked after the scan returns, so a stop during the scan reports Stopped rather than a
-        // partial count.
-        if (shouldStop()) return new(Result.Stopped, null, 0);
+        // Checked after the scan returns, so a stop during the scan reports Later rather than a
+        // partial count: the clip is retried, and the caller's own stop check ends the pass.
+        if (shouldStop()) return new(Result.Later, null, 0);
 
         // Kills found before the first stored offset are ignored.
         var from = c.KillOffsets.Count > 0 ? c.KillOffsets.Min() - 1 : 0;   // a second of slack

@@ -178,8 +178,8 @@ public partial class HomePage : UserControl
     {
         var sessions = _win.Lib.Sessions();
         // Clips from every session are pooled into one session so the summary covers the whole
-        // library.
-        var s = SessionSummary.Of(new Session("all", sessions.SelectMany(x => x.Clips).ToList()));
+        // library. The pool has no folder, like the folderless groups Library.Sessions makes.
+        var s = SessionSummary.Of(new Session("all", sessions.SelectMany(x => x.Clips).ToList(), null!));
         ClipStats.Children.Clear();
         if (s.Clips > 0)
         {
