@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Windows;
 using BriteRia.Clips.Core;
 using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
