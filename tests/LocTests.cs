@@ -40,7 +40,7 @@ public class LocTests
         var en = Loc.Load("en");
         var keys = SourceKeys();
         Assert.NotEmpty(keys);
-        Assert.Empty(keys.Where(k => !en.ContainsKey(k)));
+        Assert.Empty(keys.Except(en.Keys));
         // A stray brace would make a formatted text fall back to "template + args".
         foreach (var v in en.Values) string.Format(CultureInfo.InvariantCulture, v, new object[10]);
     }
