@@ -53,7 +53,7 @@ public sealed class Settings
     public string ClipsDir { get; set; } = Paths.DefaultClipsDir;
     public double BeforeS { get; set; }
     public double AfterS { get; set; }
-    public double MergeGapS { get; set; } = 5;
+    public double MergeGapS { get; set; } = 6;
     public double ManualSecs { get; set; } = 30;
     public bool ManualClips { get; set; }
     public string Hotkey { get; set; } = "F8";
