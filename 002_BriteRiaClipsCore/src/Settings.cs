@@ -61,7 +61,7 @@ public sealed class Settings
     public bool QuietFeed { get; set; }
     public bool RecordAssists { get; set; }
     public bool DeathClips { get; set; }
-    public string ClipFormat { get; set; } = "";
+    public string ClipFormat { get; set; } = "original";
     public double FeedIconX { get; set; }
     public bool Watermark { get; set; }
     public string WatermarkWhen { get; set; } = "record";
