@@ -44,7 +44,7 @@ public class AnalyzerTests
             Icon(276, two), Icon(316, two), string.Format(Bars, two));
         var path = Path.Combine(dir, "match.mp4");
         Ffmpeg("-f", "lavfi", "-i", "color=c=0x202020:s=640x360:r=10:d=9", "-vf", vf,
-            "-c:v", "libx264", "-preset", "ultrafast", "-crf", "12", "-pix_fmt", "yuv420p", path);
+            "-c:v", "libx264", "-preset", "ultrafast", "-g", "5", "-crf", "12", "-pix_fmt", "yuv420p", path);
         return path;
     }
 
