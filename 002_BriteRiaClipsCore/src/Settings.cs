@@ -53,7 +53,7 @@ public sealed class Settings
     public string ClipsDir { get; set; } = Paths.DefaultClipsDir;
     public double BeforeS { get; set; }
     public double AfterS { get; set; }
-    public double MergeGapS { get; set; } = 5;
+    public double MergeGapS { get; set; } = 6;
     public double ManualSecs { get; set; } = 30;
     public bool ManualClips { get; set; }
     public string Hotkey { get; set; } = "F8";
@@ -61,7 +61,7 @@ public sealed class Settings
     public bool QuietFeed { get; set; }
     public bool RecordAssists { get; set; }
     public bool DeathClips { get; set; }
-    public string ClipFormat { get; set; } = "";
+    public string ClipFormat { get; set; } = "original";
     public double FeedIconX { get; set; }
     public bool Watermark { get; set; }
     public string WatermarkWhen { get; set; } = "record";
