@@ -726,7 +726,33 @@ public sealed class Library
         return t.Length > 0 ? t : "session";
     }
 
-    public void Remove(Clip clip, bool deleteFile) => throw new NotImplementedException(); // placeholder until its issue is done
+    public void Remove(Clip clip, bool deleteFile)
+    {
+        lock (Gate)
+        {
+            _clips.Remove(clip);
+            Save();
+        }
+
+        if (!deleteFile)
+        {
+            return;
+        }
+
+        // The record is gone either way; a file that can't be deleted now is only logged. An
+        // empty Thumb means no image was ever made.
+        foreach (string f in new[] { clip.Path, clip.Thumb }.Where(f => f.Length > 0))
+        {
+            try
+            {
+                File.Delete(f);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                Log.Warn($"not deleted: {f}: {ex.Message}");
+            }
+        }
+    }
 
 
 

@@ -69,7 +69,7 @@ public static class MarkedCopy
             var timer = Stopwatch.StartNew();
             try
             {
-                if (!ClipTools.Encode(s, c.Path, tmp, what, onTime: us => progress?.Invoke(Math.Clamp(us / 1e6 / dur, 0, 1)),
+                if (!ClipTools.Encode(s, c.Path, tmp, what, watermark: true, onTime: us => progress?.Invoke(Math.Clamp(us / 1e6 / dur, 0, 1)),
                     lowPriority: lowPriority, cancel: cancel)) return null;
                 // Overwrites any stale copy.
                 File.Move(tmp, final, true);
