@@ -44,7 +44,39 @@ public sealed record MarkDesign(int Version, string? Logo, string? LogoSha256, s
     /// </summary>
     public bool Stacked => Lines?.Items is { Count: > 0 };
 
-    public static MarkDesign? Parse(JsonNode? j) => throw new NotImplementedException(); // placeholder until its issue is done
+    /// <summary>
+    /// Reads the site's watermark block, the record's fields in snake_case with the stack under
+    /// "lines". Null for null or malformed input: no whole version, a placement or weight outside
+    /// the vocabularies, a logo without its SHA-256, a line that is not an object or has no size,
+    /// or more than MaxLines lines. Missing numbers and placements take the built-in design's
+    /// values; texts are cut to MaxText.
+    /// </summary>
+    public static MarkDesign? Parse(JsonNode? j) {
+        if (j is not JsonObject) return null;
+        if (Num(j["version"]) is not { } ver || ver != Math.Floor(ver)) return null;
+        string? logo = Str(j["logo"]), sha = Str(j["logo_sha256"]);
+        // A logo is only used once verified against its SHA-256, so one without it is unreadable.
+        if (logo is not null && sha is not { Length: > 0 }) return null;
+        string pos = Str(j["logo_position"]) ?? BuiltIn.LogoPosition, anchor = Str(j["anchor"]) ?? BuiltIn.Anchor;
+        if (!Positions.Contains(pos) || !Anchors.Contains(anchor)) return null;
+        MarkLines? lines = null;
+        if (j["lines"] is JsonArray a) {
+            if (a.Count > MaxLines) return null;
+            var items = new List<MarkLine>();
+            foreach (var n in a) {
+                if (n is not JsonObject o || Num(o["size"]) is not { } size) return null;
+                string weight = Str(o["weight"]) ?? "regular";
+                if (!Weights.Contains(weight)) return null;
+                items.Add(new(Cut(Str(o["text"]) ?? "", MaxText), size, weight, Color(Str(o["color"]))));
+            }
+            lines = new MarkLines(items);
+        }
+        return new MarkDesign((int)ver, logo, logo is null ? null : sha,
+            Cut(Str(j["text"]) ?? "", MaxText), Str(j["url"]) ?? "", Color(Str(j["text_color"])), pos, anchor,
+            Num(j["margin_x"]) ?? BuiltIn.MarginX, Num(j["margin_y"]) ?? BuiltIn.MarginY,
+            Num(j["height"]) ?? BuiltIn.Height, Num(j["opacity"]) ?? BuiltIn.Opacity,
+            lines, Num(j["max_width"]) ?? DefaultMaxWidth);
+    }
 
     /// <summary>The default MaxWidth.</summary>
     public const double DefaultMaxWidth = 0.229;

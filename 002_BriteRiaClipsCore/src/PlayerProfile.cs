@@ -92,5 +92,27 @@ public sealed record BradafenLink(
     // The reconnect link, or the profile link when none is set.
     public string ReconnectTarget => ReconnectUrl is { Length: > 0 } r ? r : LinkUrl;
 
-    public static BradafenLink? Parse(JsonNode? j) => throw new NotImplementedException(); // placeholder until its issue is done
+    /// Null when the input is not a JSON object or its values can't be read. A missing
+    /// link_url is "", a missing state is <see cref="None"/>.
+    public static BradafenLink? Parse(JsonNode? j)
+    {
+        if (j is not JsonObject) return null;
+        try
+        {
+            return new BradafenLink(
+                (string?)j["state"] ?? None,
+                (bool?)j["hidden"] ?? false,
+                (string?)j["message"],
+                DateTimeOffset.TryParse((string?)j["since"], CultureInfo.InvariantCulture,
+                    DateTimeStyles.AssumeUniversal, out var since) ? since : null,
+                (string?)j["link_url"] ?? "",
+                (string?)j["reconnect_url"]);
+        }
+        catch (Exception ex) when (ex is InvalidOperationException
+                or FormatException or JsonException)
+        {
+            Log.Warn($"bradafen link not readable: {ex.Message}");
+            return null;
+        }
+    }
 }

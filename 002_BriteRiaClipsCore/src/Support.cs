@@ -33,7 +33,27 @@ public sealed record SupportTicket(
     public const string Answered = "answered";
     public const string Closed   = "closed";
 
-    public static SupportTicket? Parse(JsonNode? j) => throw new NotImplementedException(); // placeholder until its issue is done
+    /// <summary>
+    /// A ticket from the list, a create answer or a thread (whose messages sit beside these
+    /// fields). Null for a non-object or a value of the wrong kind.
+    /// </summary>
+    public static SupportTicket? Parse(JsonNode? j) {
+        if (j is not JsonObject) return null;
+        try {
+            return new SupportTicket(
+                (long?)j["id"] ?? 0,
+                (string?)j["category"] ?? "",
+                (string?)j["subject"] ?? "",
+                (string?)j["status"] ?? "",
+                (bool?)j["unread"] ?? false,
+                Support.Time(j["created_at"]),
+                Support.Time(j["updated_at"]),
+                (string?)j["last_message"] ?? "");
+        } catch (Exception ex) when (ex is InvalidOperationException or FormatException or System.Text.Json.JsonException) {
+            Log.Warn("support ticket not readable: " + ex.Message);
+            return null;
+        }
+    }
 }
 
 /// <summary>
