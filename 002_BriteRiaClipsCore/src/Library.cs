@@ -726,10 +726,65 @@ public sealed class Library
         return t.Length > 0 ? t : "session";
     }
 
-    public void Remove(Clip clip, bool deleteFile) => throw new NotImplementedException(); // placeholder until its issue is done
+    public void Remove(Clip clip, bool deleteFile)
+    {
+        lock (Gate)
+        {
+            _clips.Remove(clip);
+            Save();
+        }
+
+        if (!deleteFile)
+        {
+            return;
+        }
+
+        // The record is gone either way; a file that can't be deleted now is only logged. An
+        // empty Thumb means no image was ever made.
+        foreach (string f in new[] { clip.Path, clip.Thumb }.Where(f => f.Length > 0))
+        {
+            try
+            {
+                File.Delete(f);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                Log.Warn($"not deleted: {f}: {ex.Message}");
+            }
+        }
+    }
 
 
 
 
-    public int ImportFrom(string oldClipsDir) => throw new NotImplementedException(); // placeholder until its issue is done
+    /// <summary>Takes over the old KillClipper library: its library.json records whose files exist and
+    /// whose ids are new here are added as they are (the files stay where they are). Returns how many.</summary>
+    public int ImportFrom(string oldClipsDir)
+    {
+        string old = Path.Combine(oldClipsDir, "library.json");
+        if (!File.Exists(old))
+        {
+            return 0;
+        }
+
+        List<Clip>? loaded = Read(old, out Exception? error);
+        if (loaded == null)
+        {
+            Log.Warn("KillClipper library unreadable, nothing imported: " + error?.Message);
+            return 0;
+        }
+
+        lock (Gate)
+        {
+            HashSet<string> have = _clips.Concat(_offline).Select(c => c.Id).ToHashSet();
+            List<Clip> added = loaded.Where(c => File.Exists(c.Path) && have.Add(c.Id)).ToList();
+            if (added.Count > 0)
+            {
+                _clips = _clips.Concat(added).OrderByDescending(c => c.Created).ToList();
+                Save();
+            }
+
+            return added.Count;
+        }
+    }
 }
