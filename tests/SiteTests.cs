@@ -207,4 +207,21 @@ public sealed class SiteTests : IDisposable
         Assert.Equal(SupportResult.SignedOut, _api.SupportTickets(token).result);
         Assert.Equal(SupportResult.SignedOut, _api.CreateTicket(token, "bug", "Subject", "Body", "", null).result);
     }
+
+    [Fact]
+    public void A401ForTheDetectionProfile_SignsTheSavedAccountOut()
+    {
+        var token = _site.Issue(_site.Account("76567"));
+        var player = _api.Me(token).player!;
+        new Account().SignIn(token, player);
+        var account = Account.Load();
+        Assert.Equal((token, player), (account.Token, account.Player));
+        bool signedOut = false;
+        account.SignedOut += () => signedOut = true;
+        _api.Logout(token);
+
+        Assert.Null(new SiteDetectionSource(_api, account).Get(1920, 1080));
+        Assert.True(signedOut);
+        Assert.False(Account.Load().SignedIn);
+    }
 }
