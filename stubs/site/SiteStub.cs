@@ -55,7 +55,7 @@ public sealed class SiteStub : IDisposable
     const int SubjectMin = 3, SubjectMax = 120, BodyMax = 5000;
     static readonly string[] Categories = ["bug", "idea", "question", "other"];
 
-    readonly HttpListener _listener = new();
+    HttpListener _listener = null!;
     readonly Thread _loop;
     readonly object _gate = new();
     readonly Dictionary<string, Acct> _accounts = [];
@@ -85,9 +85,11 @@ public sealed class SiteStub : IDisposable
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
             Base = $"http://127.0.0.1:{port}";
+            // A listener whose Start failed stays tied to that port, so each try takes a new one.
+            _listener = new HttpListener();
             _listener.Prefixes.Add(Base + "/");
             try { _listener.Start(); break; }
-            catch (HttpListenerException) when (i < 5) { _listener.Prefixes.Clear(); }
+            catch (HttpListenerException) when (i < 20) { _listener.Close(); }
         }
         _loop = new Thread(Serve) { IsBackground = true, Name = "site-stub" };
         _loop.Start();
