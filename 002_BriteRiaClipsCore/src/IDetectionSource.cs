@@ -6,8 +6,9 @@ namespace BriteRia.Clips.Core;
 public interface IDetectionSource
 {
     /// <summary>
-    /// Called with the video's frame width and height in pixels.
+    /// Called with the video's frame width and height in pixels. Null when there is none;
+    /// <see cref="LastError"/> then says why.
     /// </summary>
-    DetectionProfile Get(int width, int height);
+    DetectionProfile? Get(int width, int height);
     string LastError { get; }
 }
