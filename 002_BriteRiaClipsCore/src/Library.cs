@@ -754,9 +754,6 @@ public sealed class Library
         }
     }
 
-
-
-
     /// <summary>Takes over the old KillClipper library: its library.json records whose files exist and
     /// whose ids are new here are added as they are (the files stay where they are). Returns how many.</summary>
     public int ImportFrom(string oldClipsDir)

@@ -103,8 +103,7 @@ public sealed record BradafenLink(
                 (string?)j["state"] ?? None,
                 (bool?)j["hidden"] ?? false,
                 (string?)j["message"],
-                DateTimeOffset.TryParse((string?)j["since"], CultureInfo.InvariantCulture,
-                    DateTimeStyles.AssumeUniversal, out var since) ? since : null,
+                Support.Time(j["since"]),
                 (string?)j["link_url"] ?? "",
                 (string?)j["reconnect_url"]);
         }
