@@ -36,7 +36,7 @@ public class AnalyzerTests
         Assert.True(p.ExitCode == 0, "ffmpeg failed: " + err);
     }
 
-    /// <summary>9 s of dark video: one kill at 1-2.5 s, a double kill at 6-7.5 s.</summary>
+    /// <summary>9 s of dark video: one kill at 1-2.5 s, a double kill at 6-7.5 s; keyframes at 0, 3 and 6 s.</summary>
     static string MakeVideo(string dir)
     {
         string one = "between(t,1,2.5)", two = "between(t,6,7.5)";
@@ -44,7 +44,7 @@ public class AnalyzerTests
             Icon(276, two), Icon(316, two), string.Format(Bars, two));
         var path = Path.Combine(dir, "match.mp4");
         Ffmpeg("-f", "lavfi", "-i", "color=c=0x202020:s=640x360:r=10:d=9", "-vf", vf,
-            "-c:v", "libx264", "-preset", "ultrafast", "-g", "5", "-crf", "12", "-pix_fmt", "yuv420p", path);
+            "-c:v", "libx264", "-preset", "ultrafast", "-g", "30", "-sc_threshold", "0", "-crf", "12", "-pix_fmt", "yuv420p", path);
         return path;
     }
 
@@ -94,8 +94,12 @@ public class AnalyzerTests
             Assert.True(File.Exists(c.Path));
             Assert.Equal(Path.Combine(lib.Dir, Library.Safe(session)), Path.GetDirectoryName(c.Path));
             Assert.EndsWith("_match_00" + (c.Kills == 1 ? 1 : 2) + ".mp4", c.Path);
-            Assert.InRange(c.Duration, 1.5, 2.5);
+            // A stream-copied cut starts at the keyframe before its window (3 s for the double
+            // kill): the stored offset is where the kill is found in the clip itself.
+            var inClip = Analyzer.Scan(s, source, c.Path, (_, _) => { }, () => false);
+            Assert.InRange(inClip[0].KillTimes[0] - c.KillOffsets[0], -0.25, 0.25);
         });
+        Assert.InRange(clips[1].KillOffsets[0], 2.9, 3.3);
     }
 
     [X64Fact]

@@ -13,14 +13,16 @@ public class AppGapsTests
         string kept = Path.Combine(oldDir, "kept.mp4"), dup = Path.Combine(oldDir, "dup.mp4");
         File.WriteAllText(kept, "x");
         File.WriteAllText(dup, "x");
-        string Rec(string id, string path, double created) =>
-            $$"""{"id":"{{id}}","path":{{System.Text.Json.JsonSerializer.Serialize(path)}},"kills":2,"created":{{created}}}""";
+        string Rec(string id, string path, double created, string more = "") =>
+            $$"""{"id":"{{id}}","path":{{System.Text.Json.JsonSerializer.Serialize(path)}},"kills":2,"created":{{created}}{{more}}}""";
         File.WriteAllText(Path.Combine(newDir, "library.json"), $"[{Rec("same", dup, 100)}]");
         File.WriteAllText(Path.Combine(oldDir, "library.json"),
-            $"[{Rec("old1", kept, 200)},{Rec("gone", Path.Combine(oldDir, "missing.mp4"), 300)},{Rec("same", dup, 100)}]");
+            $"[{Rec("old1", kept, 200, ",\"weapons\":[\"M4\",\"\"]")},{Rec("gone", Path.Combine(oldDir, "missing.mp4"), 300)},{Rec("same", dup, 100)}]");
 
         var lib = new Library(newDir);
         Assert.Equal(1, lib.ImportFrom(oldDir));
+        // The old record's weapons are hits at once, as Load makes them.
+        Assert.Equal(["M4", ""], lib.Clips.Single(c => c.Id == "old1").Hits!.Select(h => h.Weapon));
         // Saved, and the file stays where it was.
         var back = new Library(newDir).Clips;
         Assert.Equal(["old1", "same"], back.Select(c => c.Id).Order());

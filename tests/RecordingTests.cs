@@ -66,7 +66,8 @@ public class RecordingTests
     public void RecorderKeepsTheCaptureInItsRingAndSavesTheLastSeconds()
     {
         var dir = TestEnv.Dir("rec-live");
-        var s = new Settings { Ffmpeg = RecorderFfmpeg(dir), BufferMode = "ram", Fps = 30 };
+        // Sound is on, but WASAPI can't be opened here: the recording goes on silently.
+        var s = new Settings { Ffmpeg = RecorderFfmpeg(dir), BufferMode = "ram", Fps = 30, Audio = true };
         var errors = new List<string>();
         Recorder? rec = null;
         rec = new Recorder(s, 0, 0, "ddagrab", 160, 90, (_, buf) => rec!.ReturnFrame(buf), errors.Add)
@@ -84,6 +85,7 @@ public class RecordingTests
             Assert.InRange(Ff.Probe("ffprobe", clip).Duration, 1.5, 1.7);
             Assert.InRange(rec.CaptureFps, 5, 40);
             Assert.False(rec.GpuLost);
+            Assert.False(rec.HasAudio);
         }
         finally { rec.Stop(); }
         Assert.Null(rec.Ring);
@@ -96,7 +98,7 @@ public class RecordingTests
         var dir = TestEnv.Dir("rec-err");
         // What ffmpeg's stderr carries when the GPU goes away mid-capture: progress, then errors.
         var ffmpeg = Script(dir, "ffmpeg-lost", """
-            printf 'frame=120\nfps=59.94\nbitrate=N/A\nout_time_us=2000000\nprogress=continue\n' >&2
+            printf 'frame=120\nfps=59.94\nbitrate=N/A\nout_time_us=2000000\nspeed=   0x\nprogress=continue\n' >&2
             echo '[ddagrab @ 0x55d0] AcquireNextFrame failed: DXGI_ERROR_DEVICE_REMOVED' >&2
             echo 'Error while filtering: Generic error in an external library' >&2
             sleep 1; exit 1

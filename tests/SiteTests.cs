@@ -28,14 +28,15 @@ public sealed class SiteTests : IDisposable
     [Fact]
     public void DeviceSignIn_PendingSlowDownApproved_AndDenied()
     {
-        _site.Interval = 1;
+        // 2 s, so a busy test host can't make the two quick polls look spaced out.
+        _site.Interval = 2;
         var (code, err) = _api.StartDevice();
         Assert.Equal("", err);
-        Assert.Equal(1, code!.Interval);
+        Assert.Equal(2, code!.Interval);
         Assert.Equal(PollState.Pending, _api.PollToken(code.Code).state);
         Assert.Equal(PollState.SlowDown, _api.PollToken(code.Code).state);
         _site.Approve(code.UserCode, _site.Account("76561", "Ria"));
-        Thread.Sleep(1100);
+        Thread.Sleep(2100);
         var (state, token, player) = _api.PollToken(code.Code);
         Assert.Equal(PollState.Approved, state);
         Assert.Equal(new Player("76561", "Ria", ""), player);

@@ -205,6 +205,9 @@ public static class Analyzer
 		string baseName = Path.GetFileNameWithoutExtension(path);
 		// Capped at 30 characters to keep clip file names short.
 		if (baseName.Length > 30) baseName = baseName[..30];
+		// A stream-copied cut starts at the keyframe at or before the event's start, so the kill
+		// offsets are measured from there.
+		var keys = s.ClipFormat == "original" && !s.MarkClips && !s.Watermark ? KeyframeTimes(s.Ffprobe, path) : null;
 		for (int i = 0; i < events.Count; i++)
 		{
 			if (shouldStop()) break;
@@ -215,10 +218,11 @@ public static class Analyzer
 			// "X_source_001.mp4", with event numbers starting at 1.
 			dest = Path.Combine(Path.GetDirectoryName(dest)!,
 				$"{Path.GetFileNameWithoutExtension(dest)}_{baseName}_{i + 1:D3}.mp4");
+			double from = keys?.LastOrDefault(k => k <= e.Start, e.Start) ?? e.Start;
 			if (ClipTools.CutFromFile(s, path, e.Start, e.End, dest))
 			{
 				lib.Add(s, dest, e.Tag, e.Kills, "file",
-					e.KillTimes.Select(k => k - e.Start).ToList(), new ClipTools.Made(Compressed: s.ClipFormat != "original", Watermarked: s.MarkClips),
+					e.KillTimes.Select(k => k - from).ToList(), new ClipTools.Made(Compressed: s.ClipFormat != "original", Watermarked: s.MarkClips),
 					session, profile == null ? null : Weapons.ReadKills(s, profile, path, e.KillTimes),
 					assists: e.AssistTimes.Count);
 				added++;

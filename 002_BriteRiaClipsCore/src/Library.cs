@@ -257,15 +257,7 @@ public sealed class Library
             }
         }
 
-        bool migrated = false;
-        foreach (Clip c in _clips.Where(c => c.LegacyWeapons != null))
-        {
-            // Legacy weapon names become hits with no offsets. An empty name stays empty rather
-            // than being snapped.
-            c.Hits ??= c.LegacyWeapons!.Select(w => new KillHit(w.Length > 0 ? Weapons.Snap(w) : "", [], 0)).ToList();
-            c.LegacyWeapons = null;
-            migrated = true;
-        }
+        bool migrated = MigrateWeapons(_clips);
 
         // Saving here writes back migrated records and recreates library.json when only the backup
         // could be loaded.
@@ -273,6 +265,21 @@ public sealed class Library
         {
             Save();
         }
+    }
+
+    /// <summary>Turns the legacy weapon names of <paramref name="clips"/> into hits; true when any had them.</summary>
+    private static bool MigrateWeapons(IEnumerable<Clip> clips)
+    {
+        bool migrated = false;
+        foreach (Clip c in clips.Where(c => c.LegacyWeapons != null))
+        {
+            // Legacy weapon names become hits with no offsets. An empty name stays empty rather
+            // than being snapped.
+            c.Hits ??= c.LegacyWeapons!.Select(w => new KillHit(w.Length > 0 ? Weapons.Snap(w) : "", [], 0)).ToList();
+            c.LegacyWeapons = null;
+            migrated = true;
+        }
+        return migrated;
     }
 
     private static List<Clip>? Read(string path, out Exception? error)
@@ -777,6 +784,7 @@ public sealed class Library
             List<Clip> added = loaded.Where(c => File.Exists(c.Path) && have.Add(c.Id)).ToList();
             if (added.Count > 0)
             {
+                MigrateWeapons(added);
                 _clips = _clips.Concat(added).OrderByDescending(c => c.Created).ToList();
                 Save();
             }

@@ -8,8 +8,8 @@ public sealed partial class Recorder
    /// <summary>Stderr lines kept for the error shown when ffmpeg stops.</summary>
    const int ErrTailLines = 8;
 
-   /// <summary>A -progress line: "key=value", no spaces.</summary>
-   [GeneratedRegex(@"^(\w+)=(\S*)$", RegexOptions.CultureInvariant)]
+   /// <summary>A -progress line: "key=value", the value maybe padded ("speed=   1x").</summary>
+   [GeneratedRegex(@"^(\w+)= *(\S*)$", RegexOptions.CultureInvariant)]
    private static partial Regex ProgressLine();
 
    /// <summary>The GPU went away under the capture: DXGI device removed, hung or reset.</summary>

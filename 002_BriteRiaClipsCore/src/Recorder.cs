@@ -244,7 +244,8 @@ public sealed partial class Recorder(Settings s, int outputIdx, nint hmonitor, s
          foreach (var d in Inputs) d.Dispose();
          Tracks.Clear();
          _mixSource = null;
-         _onError(Loc.T("log.no_audio", e.Message));
+         // Not an error: the recording goes on without sound, and the session says it is silent.
+         Log.Warn(Loc.T("log.no_audio", e.Message));
          // Returning here also leaves the microphone out.
          return;
       }
