@@ -53,4 +53,12 @@ public class LocTests
         Assert.Equal("1 clip", Loc.Plural("plural.clip", 1));
         Assert.Equal("5 clips", Loc.Plural("plural.clip", 5));
     }
+
+    [Fact]
+    public void LicencesTextHoldsTheThirdPartyList()
+    {
+        var text = Licences.Text();
+        Assert.Contains("H.NotifyIcon.Wpf 2.4.1 - MIT License", text);
+        Assert.DoesNotContain("ThirdParty.txt missing", text);
+    }
 }

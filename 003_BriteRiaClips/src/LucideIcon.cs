@@ -54,8 +54,9 @@ public sealed class LucideIcon : Viewbox
                  + " M7,3 v18 M3,7.5 h4 M3,12 h18 M3,16.5 h4 M17,3 v18 M17,7.5 h4 M17,16.5 h4",
         ["arrow"] = "M5,12 h14 M12,5 l7,7 -7,7",
         ["check"] = "M20,6 L9,17 L4,12",
-        // share & upload arrows, trash, the empty-state camera
+        // share & upload arrows, save, trash, the empty-state camera
         ["share"]    = "M4,12 v8 a2,2 0 0 0 2,2 h12 a2,2 0 0 0 2,-2 v-8 M16,6 l-4,-4 -4,4 M12,2 v13",
+        ["save"]     = "M5,3 h11 l5,5 v11 a2,2 0 0 1 -2,2 H5 a2,2 0 0 1 -2,-2 V5 a2,2 0 0 1 2,-2 z M7,3 v5 h8 M7,21 v-7 h10 v7",
         ["upload"]   = "M21,15 v4 a2,2 0 0 1 -2,2 H5 a2,2 0 0 1 -2,-2 v-4 M17,8 l-5,-5 -5,5 M12,3 v12",
         ["trash"]    = "M3,6 h18 M19,6 v14 c0,1 -1,2 -2,2 H7 c-1,0 -2,-1 -2,-2 V6 M8,6 V4"
                      + " c0,-1 1,-2 2,-2 h4 c1,0 2,1 2,2 v2 M10,11 v6 M14,11 v6",
@@ -106,9 +107,10 @@ public sealed class LucideIcon : Viewbox
         // Trim marks.
         ["mark-in"]  = "M4,4 v16 M20,12 H9 M13,8 l-4,4 4,4",
         ["mark-out"] = "M20,4 v16 M4,12 h11 M11,8 l4,4 -4,4",
-        // Minimal-mode: arrows converging inward.
+        // Minimal-mode: arrows converging inward; full screen: arrows out to the corners.
         ["minimize"] = "M8,3 v3 a2,2 0 0 1 -2,2 H3 M21,8 h-3 a2,2 0 0 1 -2,-2 V3"
                      + " M3,16 h3 a2,2 0 0 1 2,2 v3 M16,21 v-3 a2,2 0 0 1 2,-2 h3",
+        ["maximize-2"] = "M15,3 h6 v6 M9,21 H3 v-6 M21,3 l-7,7 M3,21 l7,-7",
         ["sparkles"] = "M9.937,15.5 A2,2 0 0 0 8.5,14.063 l-6.135,-1.582 a0.5,0.5 0 0 1 0,-0.962"
                      + " L8.5,9.936 A2,2 0 0 0 9.937,8.5 l1.582,-6.135 a0.5,0.5 0 0 1 0.963,0"
                      + " L14.063,8.5 A2,2 0 0 0 15.5,9.937 l6.135,1.581 a0.5,0.5 0 0 1 0,0.964"
