@@ -207,7 +207,7 @@ public static class Analyzer
 		if (baseName.Length > 30) baseName = baseName[..30];
 		// A stream-copied cut starts at the keyframe at or before the event's start, so the kill
 		// offsets are measured from there.
-		var keys = s.ClipFormat == "original" && !s.MarkClips && !s.Watermark ? KeyframeTimes(s.Ffprobe, path) : null;
+		var keys = ClipTools.CutCopies(s) ? KeyframeTimes(s.Ffprobe, path) : null;
 		for (int i = 0; i < events.Count; i++)
 		{
 			if (shouldStop()) break;

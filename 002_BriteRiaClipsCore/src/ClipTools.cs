@@ -246,6 +246,10 @@ public static class ClipTools
         Encode(s, src, outPath, s.ClipFormat, start, end - start, watermark: s.MarkClips,
             exact: s.Watermark && !s.MarkClips && s.ClipFormat == "original");
 
+    /// <summary>True when <see cref="CutFromFile"/> takes Encode's plain stream copy (original format, no mark,
+    /// not exact), so the cut starts at the keyframe at or before its start.</summary>
+    public static bool CutCopies(Settings s) => s.ClipFormat == "original" && !s.MarkClips && !s.Watermark;
+
     /// <summary>
     /// Join clips into outPath at 1080p60. progress gets (fraction, part), the fraction from 0 to 1.
     /// Returns (ok, message).
