@@ -84,10 +84,15 @@ public class ClipJobsTests
     public void MarkedCopyIsReEncodedWithTheWatermark()
     {
         // No site mark and no WPF here: the plain logo from the embedded watermark.png is overlaid.
-        var (s, _, clip) = Setup("marked");
+        var (s, lib, clip) = Setup("marked");
         s.Watermark = true;
         Assert.True(MarkedCopy.Needed(s, clip));
-        var copy = MarkedCopy.Make(s, clip);
+        // The startup sweep runs while the copy is still being encoded: it waits, and keeps it.
+        var making = Task.Run(() => MarkedCopy.Make(s, clip));
+        var tmp = Path.Combine(Paths.DataDir, "marked", clip.Id, ".making.mp4");
+        while (!File.Exists(tmp) && !making.IsCompleted) Thread.Sleep(5);
+        MarkedCopy.Prune(lib);
+        var copy = making.Result;
         Assert.NotNull(copy);
         Assert.Equal(copy, MarkedCopy.Cached(clip));
         Assert.Equal(Path.GetFileName(clip.Path), Path.GetFileName(copy));

@@ -218,6 +218,24 @@ public class RecordingTests
         WaitFor(() => Directory.GetFiles(Path.Combine(dir, "buffer")).Length == 0);   // the pin lets its fragments go
     }
 
+    [Fact]
+    public void AFolderRingCutWhileTheRecordingTrimsItStillReadsEveryFragmentItTook()
+    {
+        // Half a second kept, a fragment every tenth of one: each Add trims the oldest file.
+        var ring = new FragmentRing(0.5, Path.Combine(TestEnv.Dir("ring-trim"), "buffer")) { Init = new byte[16] };
+        var frag = new byte[1 << 18];
+        ring.Add(0, frag);
+        var stop = false;
+        var adding = Task.Run(() => { for (double t = 0.1; !Volatile.Read(ref stop); t += 0.1) ring.Add(t, frag); });
+        var dst = Path.Combine(TestEnv.Dir("ring-trim-clip"), "clip.mp4");
+        try
+        {
+            for (var end = Environment.TickCount64 + 1500; Environment.TickCount64 < end;)
+                Assert.NotNull(ring.WriteClip(0, double.MaxValue, dst));
+        }
+        finally { Volatile.Write(ref stop, true); adding.Wait(); }
+    }
+
     // A kill banner as the detector expects one: icons in a row (a bright hollow square each)
     // with a line of text-like bars under them.
     static Mat Banner(int icons, bool bars = true)

@@ -101,7 +101,7 @@ public static class Analyzer
 				if (got < pixels) break;                     // EOS, or ffmpeg was killed
 				// Keyframe times are made relative to the first keyframe. Frames past the probed
 				// list reuse the last keyframe's time.
-				double time = sparse ? (framesDone < keyTimes.Count ? keyTimes[framesDone] - keyTimes[0] : keyTimes[^1]) : framesDone / (double)Fps;
+				double time = sparse ? (framesDone < keyTimes.Count ? keyTimes[framesDone] : keyTimes[^1]) - keyTimes[0] : framesDone / (double)Fps;
 				using var gray = Mat.FromPixelData(rh, rw, MatType.CV_8UC1, buf);
 				var f = det1.Detect(gray);
 				events.AddRange(tracker.Feed(time, f.Count, f.Hits));

@@ -113,7 +113,7 @@ public static class Editor
         var cutoff = DateTime.UtcNow - PreviewKeep;
         // Leftover ".part.mp4" files also match this pattern and are removed here too.
         foreach (var f in Directory.GetFiles(dir, "*.mp4"))
-            if (f.EndsWith(".part.mp4") || !keep.Contains(Path.GetFileNameWithoutExtension(f)) || File.GetLastWriteTimeUtc(f) < cutoff)
+            if (f.EndsWith(".part.mp4") || (!keep.Contains(Path.GetFileNameWithoutExtension(f)) && File.GetLastWriteTimeUtc(f) < cutoff))
                 try { File.Delete(f); } catch (IOException) { }
     }
 

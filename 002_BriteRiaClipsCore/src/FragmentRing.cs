@@ -85,9 +85,10 @@ public sealed class FragmentRing
         if (_folder != null)
         {
             path = Path.Combine(_folder, $"frag_{_id}_{_n++:D7}.m4s");
+            // Referenced first, so another ring's sweep of this folder leaves the file alone.
+            Ref(path);
             // Written before taking the lock, so the lock is not held across disk I/O.
             File.WriteAllBytes(path, data);
-            Ref(path);
         }
 
         lock (_gate)
@@ -117,7 +118,11 @@ public sealed class FragmentRing
     public (double First, double? MoofT)? WriteClip(double start, double end, string dst)
     {
         List<Frag> window;
-        lock (_gate) window = _frags.ToList();
+        // The snapshot holds its own references, so an Add that trims meanwhile can't delete a
+        // file before it is read.
+        lock (_gate) { window = _frags.ToList(); foreach (var f in window) if (f.Path is string p) Ref(p); }
+        try
+        {
         int from = 0;
         for (int i = 0; i < window.Count; i++) if (window[i].T <= start) from = i;
         // A fragment starting exactly at end is left out.
@@ -139,6 +144,8 @@ public sealed class FragmentRing
 
         // First can be earlier than start because writing begins at a keyframe.
         return (keep[0].T, moofT);
+        }
+        finally { foreach (var f in window) if (f.Path is string p) Unref(p); }
     }
 
     public void Clear()

@@ -123,8 +123,9 @@ public static partial class KillFeed
     public static byte[]? ModifierPng(string modifier) =>
         _current?.Icons.FirstOrDefault(i => i.Modifier == modifier)?.Png;
 
-    /// Meters in a text, tolerating OCR misreads of the digits and of the "m".
-    [GeneratedRegex(@"(?<b>[\[\(\{Il1|])?\s*(?<d>[\dbOoSs]{1,4})\s*(?:m|rn|M|n|м)\b",
+    /// Meters in a text, tolerating OCR misreads of the digits and of the "m". The bracket is
+    /// taken only when the digits can't start there, so "150m" keeps its leading 1.
+    [GeneratedRegex(@"(?<b>[\[\(\{Il1|])??\s*(?<d>[\dbOoSs]{1,4})\s*(?:m|rn|M|n|м)\b",
         RegexOptions.CultureInvariant)]
     private static partial Regex Distance();
 

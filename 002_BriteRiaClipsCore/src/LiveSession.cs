@@ -65,7 +65,8 @@ public sealed class LiveSession
 
     /// <summary>A kill awaiting accounting frames: the caption can only be read when the frame it
     /// falls on passes, and the weapon only after <see cref="Weapons.ReadAfter"/> has. <paramref
-    /// name="Skull"/> is the skull circle's median saturation in that caption frame, or -1.</summary>
+    /// name="Skull"/> is how many phrase lines of the caption come before this kill's, as <see
+    /// cref="KillCaption.Judge"/> counts them.</summary>
     private sealed record PendingKill(KillRead Read, int Frame, Rect? Band, int Skull);
 
     /// <summary>What the flyout pinned at the moment a death happened.</summary>

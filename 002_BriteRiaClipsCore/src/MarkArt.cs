@@ -50,7 +50,7 @@ public static class MarkArt
         if (logo == null && line.Length == 0) return null;
         // Rounded before hashing, so 36 and 37 share one file. Examples: 37 gives 36, 9 gives 16.
         total = Math.Max(16, total / 2 * 2); // H.264 wants an even frame size
-        var key = $"{d.Version}|{d.LogoSha256}|{line}|{d.TextColor:X8}|{d.LogoPosition}|{d.Opacity:R}|{total}";
+        var key = $"{d.Version}|{d.LogoSha256}|{logo != null}|{line}|{d.TextColor:X8}|{d.LogoPosition}|{d.Opacity:R}|{total}";
         // The file name is the first 16 hex digits (64 bits) of the key's SHA-256.
         var name = $"v{d.Version}-{Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(key)))[..16].ToLowerInvariant()}.png";
         var path = Path.Combine(MarksDir, name);
@@ -378,9 +378,9 @@ public static class MarkArt
             float alpha = (a + halo * nb) * wa;
             // Index 0 is blue in both Pbgra32 and OpenCV's BGRA, so channels pass through in the
             // same order.
-            float R = (px[i * 4] / 255f + hr * halo * nb) * wa;
+            float R = (px[i * 4] / 255f + hb * halo * nb) * wa;
             float G = (px[i * 4 + 1] / 255f + hg * halo * nb) * wa;
-            float B = (px[i * 4 + 2] / 255f + hb * halo * nb) * wa;
+            float B = (px[i * 4 + 2] / 255f + hr * halo * nb) * wa;
             // Fully transparent pixels stay all zero.
             if (alpha <= 0) continue;
             // Dividing by alpha un-premultiplies. Opacity scales colour and alpha alike, so it

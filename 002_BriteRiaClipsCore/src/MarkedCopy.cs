@@ -99,6 +99,8 @@ public static class MarkedCopy
         var cutoff = DateTime.UtcNow - Keep;
         foreach (var dir in Directory.GetDirectories(Root))
         {
+            // Under the clip's lock: a copy still being made is waited for, not swept away.
+            lock (MakerOf(Path.GetFileName(dir)))
             try
             {
                 // A folder survives only if its name is a library clip id, the copy is current,

@@ -224,6 +224,7 @@ public sealed class ProcessLoopbackCapture : IWaveIn
     {
         Exception? err = null;
         IAudioClient? client = null;
+        IAudioCaptureClient? cap = null;
         // With EVENTCALLBACK the engine signals this event each time a buffer is ready.
         var evt = new AutoResetEvent(false);
         try
@@ -257,7 +258,7 @@ public sealed class ProcessLoopbackCapture : IWaveIn
             Check(client.SetEventHandle(evt.SafeWaitHandle.DangerousGetHandle()));
             Guid iid = typeof(IAudioCaptureClient).GUID;
             Check(client.GetService(ref iid, out object svc));
-            var cap = (IAudioCaptureClient)svc;
+            cap = (IAudioCaptureClient)svc;
 
             Check(client.Start());
 
@@ -297,7 +298,6 @@ public sealed class ProcessLoopbackCapture : IWaveIn
                 }
             }
             client.Stop();
-            Marshal.ReleaseComObject(cap);
         }
         catch (Exception e)
         {
@@ -307,6 +307,7 @@ public sealed class ProcessLoopbackCapture : IWaveIn
         finally
         {
             // Raised on every exit path; err stays null after a normal stop.
+            if (cap != null) Marshal.ReleaseComObject(cap);
             if (client != null) Marshal.ReleaseComObject(client);
             evt.Dispose();
             RecordingStopped?.Invoke(this, new StoppedEventArgs(err));

@@ -480,7 +480,7 @@ public sealed partial class Recorder(Settings s, int outputIdx, nint hmonitor, s
          KillProc();
          try { p.WaitForExit(5000); } catch (InvalidOperationException) { }
       }
-      _proc = null;
+      Interlocked.Exchange(ref _proc, null)?.Dispose();
       // Disposing also ends a ReadPipe still waiting for a connection.
       try { _pipe?.Dispose(); } catch (IOException) { }
       // A clip in progress still reads the ring: wait for it a little

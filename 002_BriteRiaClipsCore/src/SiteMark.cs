@@ -157,6 +157,8 @@ public static class SiteMark {
 
         // Held through swap and persist, so design.json matches the design in use.
         lock (Gate) {
+            // Signed out (or another account) while the logo downloaded: nothing is written back.
+            if (_steamId != steamId) return false;
             _design = design;
             _designOwner = steamId;
             // The raw node is stored, not the parsed design, so Load re-parses it exactly as the
