@@ -90,6 +90,8 @@ public partial class EditorPage : System.Windows.Controls.UserControl
         Bar.DragEnded += OnBarUp;
         Bar.RangeChanged += (a, b) => { if (_cur == null) return; _cur.In = a; _cur.Out = b; _cur.Changed(); };
         _tick = new DispatcherTimer(TimeSpan.FromMilliseconds(33), DispatcherPriority.Render, (_, _) => Tick(), Dispatcher);
+        // That constructor starts the timer; it runs only while playing (TogglePlay starts it).
+        _tick.Stop();
         _seekLater = new DispatcherTimer(SeekEvery, DispatcherPriority.Input, (_, _) => FlushSeek(), Dispatcher);
         Loaded += (_, _) =>
         {

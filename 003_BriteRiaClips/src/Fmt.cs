@@ -104,9 +104,9 @@ public static class Fmt
             bi.Freeze();
             return bi;
         }
-        catch (Exception ex) when (ex is IOException or NotSupportedException or UriFormatException)
+        catch (Exception ex) when (ex is IOException or NotSupportedException or UriFormatException or FileFormatException)
         {
-            return null; // vanished mid-scan or not an image: skip the card
+            return null; // vanished mid-scan, cut short or not an image: skip the card
         }
     }
 

@@ -344,7 +344,7 @@ public partial class HomePage : UserControl
         }
         // In this file nothing resets _kills or _clips, so these counts run for the life of the
         // page.
-        if (_kills > 0 || ctl.Recording) parts.Add(Loc.Plural("plural.clip", _clips));
+        if (_clips > 0 || ctl.Recording) parts.Add(Loc.Plural("plural.clip", _clips));
         // Read the session the recorder announced before our own settings: a
         // preference changed while a session is live must not read as part of it.
         bool detector = ctl.Session?.DetectorConfirmed ?? _win.S.Scales.Count > 0;

@@ -125,8 +125,8 @@ public sealed class ImageCanvas : FrameworkElement
 
     protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
     {
-        // A release with no drag in progress, or with no image, only resets the drag.
-        if (_drag is not { } a || Geometry() is not { } geo) { _drag = null; return; }
+        // A release with no drag in progress, or with no image, only resets the drag and the capture.
+        if (_drag is not { } a || Geometry() is not { } geo) { _drag = _cur = null; ReleaseMouseCapture(); return; }
         var (box, t, v) = geo;
         ReleaseMouseCapture();
         var b = e.GetPosition(this);

@@ -54,7 +54,7 @@ public static class Links
     private static void Explorer(string args)
     {
         // Start failures are logged here rather than thrown to the caller.
-        try { Process.Start(new ProcessStartInfo("explorer.exe", args) { UseShellExecute = false }); }
+        try { Process.Start(new ProcessStartInfo("explorer.exe", args) { UseShellExecute = false })?.Dispose(); }
         catch (Exception e) when (e is System.ComponentModel.Win32Exception || e is InvalidOperationException) { Log.Warn("explorer: " + e.Message); }
     }
 }

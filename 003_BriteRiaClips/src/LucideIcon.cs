@@ -192,7 +192,7 @@ public sealed class LucideIcon : Viewbox
         _path = new()
         {
             StrokeThickness = 2, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round,
-            StrokeLineJoin = PenLineJoin.Round, Width = 24, Height = 24, Stretch = Stretch.Fill
+            StrokeLineJoin = PenLineJoin.Round, Width = 24, Height = 24, Stretch = Stretch.None
         };
         // 18 is the outer size. Setting Width or Height on an instance overrides it, and the glyph
         // keeps its 24-unit proportions inside the Viewbox.

@@ -1381,7 +1381,7 @@ public partial class MainWindow : Window
             Loc.T("quit.text"), null, null)) return;
         _quitting = true;
         Ctl.Shutdown();
-        _hotkey.Dispose();
+        _hotkey.Dispose(); _bookmarkKey.Dispose();
         _tray?.Dispose();
         System.Windows.Application.Current.Shutdown();
     }
@@ -1521,7 +1521,7 @@ public partial class MainWindow : Window
         if (_staged is not { } staged) return;
         _quitting = true;       // close, not minimise, even if the user hit X meanwhile
         Ctl.Shutdown();         // finishes the clip being saved
-        _hotkey.Dispose();
+        _hotkey.Dispose(); _bookmarkKey.Dispose();
         _tray?.Dispose();
         var moved = Updater.Apply(staged);
         if (!moved) Log.Warn("update not installed, restarting the same build");
@@ -1546,7 +1546,7 @@ public partial class MainWindow : Window
                 [Loc.T("common.later"), Loc.T("settings.lang.restart_now")], 0) != 1) return;
         _quitting = true;
         Ctl.Shutdown();       // finishes the clip being saved
-        _hotkey.Dispose();
+        _hotkey.Dispose(); _bookmarkKey.Dispose();
         _tray?.Dispose();
         ((App)System.Windows.Application.Current).Relaunch(false, false);
     }
@@ -1570,7 +1570,7 @@ public partial class MainWindow : Window
         {
             // Without a tray there is no way back to a hidden window, so closing quits. When
             // quitting is already under way, shutdown was started elsewhere.
-            if (!_quitting) { Ctl.Shutdown(); _hotkey.Dispose(); System.Windows.Application.Current.Shutdown(); }
+            if (!_quitting) { Ctl.Shutdown(); _hotkey.Dispose(); _bookmarkKey.Dispose(); System.Windows.Application.Current.Shutdown(); }
             base.OnClosing(e);
         }
     }

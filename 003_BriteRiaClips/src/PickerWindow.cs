@@ -40,7 +40,10 @@ public partial class PickerWindow : Window
         FillTemplates();
         Refresh();
         if (File.Exists(Path.Combine(Paths.Assets, "sample_double.png")))
+        {
+            SetImage(Cv2.ImRead(Path.Combine(Paths.Assets, "sample_double.png")));
             Result.Text = Loc.T("picker.no_shot");
+        }
         // _img is owned here; SetImage disposes each replaced Mat, and this disposes the last one.
         Closed += (_, _) => _img?.Dispose();
     }
@@ -254,6 +257,7 @@ public partial class PickerWindow : Window
             Result.Foreground = (Brush)Application.Current.Resources["Warn"];
         }
         _hits = res.Hits;
+        foreach (var t in tpls) t.Dispose();
         Refresh();
     }
 

@@ -293,10 +293,9 @@ public partial class SupportPage : UserControl
         {
             SetSending(false);
             if (r == SupportResult.SignedOut) { _win.Account.SignedOutBySite(token); return; }
-            if (r != SupportResult.Ok) { Status(ReplyStatus, Support.ErrorText(r), true); return; }
-            // A different ticket may be open by now; its reply box is left untouched.
-            if (_openId == id) ReplyBox.Clear();
-            ReplyStatus.Text = "";
+            // A different ticket may be open by now; its reply box and status are left untouched.
+            if (r != SupportResult.Ok) { if (_openId == id) Status(ReplyStatus, Support.ErrorText(r), true); return; }
+            if (_openId == id) { ReplyBox.Clear(); ReplyStatus.Text = ""; }
             LoadList(() => { if (_openId == id) LoadThread(id); });   // refresh the list first, THEN the pane
         }
 
