@@ -378,16 +378,16 @@ public static class MarkArt
             float alpha = (a + halo * nb) * wa;
             // Index 0 is blue in both Pbgra32 and OpenCV's BGRA, so channels pass through in the
             // same order.
-            float R = (px[i * 4] / 255f + hb * halo * nb) * wa;
+            float B = (px[i * 4] / 255f + hb * halo * nb) * wa;
             float G = (px[i * 4 + 1] / 255f + hg * halo * nb) * wa;
-            float B = (px[i * 4 + 2] / 255f + hr * halo * nb) * wa;
+            float R = (px[i * 4 + 2] / 255f + hr * halo * nb) * wa;
             // Fully transparent pixels stay all zero.
             if (alpha <= 0) continue;
             // Dividing by alpha un-premultiplies. Opacity scales colour and alpha alike, so it
             // changes only alpha.
-            data[i * 4] = (byte)Math.Clamp(Math.Round(R / alpha * 255), 0, 255);
+            data[i * 4] = (byte)Math.Clamp(Math.Round(B / alpha * 255), 0, 255);
             data[i * 4 + 1] = (byte)Math.Clamp(Math.Round(G / alpha * 255), 0, 255);
-            data[i * 4 + 2] = (byte)Math.Clamp(Math.Round(B / alpha * 255), 0, 255);
+            data[i * 4 + 2] = (byte)Math.Clamp(Math.Round(R / alpha * 255), 0, 255);
             data[i * 4 + 3] = (byte)Math.Clamp(Math.Round(alpha * 255), 0, 255);
         }
         using var out8 = new Mat(h, w, MatType.CV_8UC4);
