@@ -39,9 +39,10 @@ public partial class PickerWindow : Window
         Canvas.Selected += OnSelect;
         FillTemplates();
         Refresh();
-        if (File.Exists(Path.Combine(Paths.Assets, "sample_double.png")))
+        var sample = Path.Combine(Paths.Assets, "sample_double.png");
+        if (File.Exists(sample))
         {
-            SetImage(Cv2.ImRead(Path.Combine(Paths.Assets, "sample_double.png")));
+            SetImage(Cv2.ImRead(sample));
             Result.Text = Loc.T("picker.no_shot");
         }
         // _img is owned here; SetImage disposes each replaced Mat, and this disposes the last one.
