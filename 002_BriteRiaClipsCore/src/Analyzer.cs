@@ -58,16 +58,16 @@ public static class Analyzer
 		var keyTimes = KeyframeTimes(s.Ffprobe, path);
 		// When keyframes are dense, only keyframes are decoded, and their probed times stand in
 		// for the frame clock.
-		bool sparse = Dense(keyTimes, dur);
+		bool keysOnly = Dense(keyTimes, dur);
 		var args = new List<string> { "-hide_banner", "-loglevel", "error", "-hwaccel", "d3d11va" };
-		if (sparse)
+		if (keysOnly)
 			args.AddRange(["-skip_frame", "nokey", "-i", path, "-vf", filter, "-fps_mode", "passthrough"]);
 		else
 			args.AddRange(["-i", path, "-vf", $"fps={Fps},{filter}"]);
 		args.AddRange(["-f", "rawvideo", "-an", "pipe:1"]);
 
 		Log.Info($"analyze {Path.GetFileName(path)}: " +
-			(sparse ? $"keyframes only ({keyTimes.Count})" : $"every frame, {Fps}/s"));
+			(keysOnly ? $"keyframes only ({keyTimes.Count})" : $"every frame, {Fps}/s"));
 
 		using var ff = Ff.Start(s.Ffmpeg, args, stdout: true);
 		if (lowPriority)
@@ -75,12 +75,12 @@ public static class Analyzer
 			try { ff.PriorityClass = System.Diagnostics.ProcessPriorityClass.Idle; }
 			catch (Exception e) when (e is InvalidOperationException or System.ComponentModel.Win32Exception) { }
 		}
-		var det1 = profile.NewDetector(det, s, h);
+		var detector = profile.NewDetector(det, s, h);
 		var tracker = new KillTracker(det.ClipBefore ?? s.BeforeS, det.ClipAfter ?? s.AfterS, s.MergeGapS, det.ConfirmFrames);
 		var events = new List<KillEvent>();
 		var caption = Weapons.Available ? KillCaption.For(det, SystemInfo.GameLanguage()) : null;
 		// reads still owed to events whose read window is open
-		var pending = new List<(KillRead Read, Rect Band, double Start, int Waited, int Crest)>();
+		var pending = new List<(KillRead Read, Rect Band, double Start, int Waited, int Earlier)>();
 		int sawKills = 0;
 		int pixels = rw * rh;
 		int framesDone = 0;
@@ -101,9 +101,9 @@ public static class Analyzer
 				if (got < pixels) break;                     // EOS, or ffmpeg was killed
 				// Keyframe times are made relative to the first keyframe. Frames past the probed
 				// list reuse the last keyframe's time.
-				double time = sparse ? (framesDone < keyTimes.Count ? keyTimes[framesDone] : keyTimes[^1]) - keyTimes[0] : framesDone / (double)Fps;
+				double time = keysOnly ? (framesDone < keyTimes.Count ? keyTimes[framesDone] : keyTimes[^1]) - keyTimes[0] : framesDone / (double)Fps;
 				using var gray = Mat.FromPixelData(rh, rw, MatType.CV_8UC1, buf);
-				var f = det1.Detect(gray);
+				var f = detector.Detect(gray);
 				events.AddRange(tracker.Feed(time, f.Count, f.Hits));
 
 				if (caption != null)
@@ -120,7 +120,7 @@ public static class Analyzer
 								while (tracker.Current.Reads.Count < n) tracker.Current.Reads.Add(new KillRead());
 								tracker.Current.Reads.Add(kr);
 							}
-							// Crest counts the hits before this kill. With 3 hits, k=5 and n=3, it
+							// Earlier counts the hits before this kill. With 3 hits, k=5 and n=3, it
 							// is 3-(5-3)=1, floored at 0.
 							pending.Add((kr, band, time, 0, Math.Max(0, f.Count - (k - n))));
 						}
@@ -133,12 +133,12 @@ public static class Analyzer
 						var rd = pending[i];
 						if (time < rd.Start + KillCaption.ReadAfter[rd.Waited]) continue;  // the next station isn't even due yet
 						using var crop = new Mat(gray, rd.Band);
-						var v = KillCaption.Decide(caption.Judge(caption.ReadLines(crop, h), rd.Crest), rd.Waited);
+						var v = KillCaption.Decide(caption.Judge(caption.ReadLines(crop, h), rd.Earlier), rd.Waited);
 						if (v == KillCaption.Verdict.Unknown)
 						{
 							// Still undecided, so it moves to its next station, which is due
 							// later.
-							pending[i] = (rd.Read, rd.Band, rd.Start, rd.Waited + 1, rd.Crest);
+							pending[i] = (rd.Read, rd.Band, rd.Start, rd.Waited + 1, rd.Earlier);
 							continue;
 						}
 						rd.Read.Rejected = v == KillCaption.Verdict.Reject;

@@ -41,7 +41,7 @@ public sealed class Controller : IDisposable
     public string Mode => _mode;
     public RecState State { get; private set; }
     public DateTime StartedAt { get; private set; }
-    public event Action<bool, string>? Detection;
+    public event Action<bool, string>? DetectionState;
     public event Action<string, string>? LogMsg;
     public event Action? FfmpegMissing;
     private DateTime _lastFail = DateTime.MinValue;
@@ -179,7 +179,7 @@ public sealed class Controller : IDisposable
         sess.Preview += (m, d) => { var preview = Preview; if (preview != null) preview.Invoke(m, d); else m.Dispose(); };
         sess.ScaleLearned += (h, sc) => _ui.Post(_ => OnScale(h, sc), null);
         // Late reports from a session that is no longer current are dropped.
-        sess.DetectionState += (ok, why) => _ui.Post(_ => { if (Session == sess) Detection?.Invoke(ok, why); }, null);
+        sess.DetectionState += (ok, why) => _ui.Post(_ => { if (Session == sess) DetectionState?.Invoke(ok, why); }, null);
         sess.Stopped += reason => _ui.Post(_ => OnStopped(sess, reason), null);
         // Set before Start; if Start throws, this is undone and the session aborted, and _lastFail
         // delays the next auto try.
@@ -201,7 +201,7 @@ public sealed class Controller : IDisposable
             // applies only when no GPU mark was involved.
             if (sess.Rec.Marked && sess.Rec.GpuLost)
             {
-                GpuMark.Unsafe(_s.Ffmpeg, _s.Encoder, "GPU device lost: " + reason.ReplaceLineEndings(" "));
+                GpuMark.MarkUnstable(_s.Ffmpeg, _s.Encoder, "GPU device lost: " + reason.ReplaceLineEndings(" "));
                 LogMsg?.Invoke(Loc.T("log.gpu_mark_unstable"), "warn");
             }
             else if (sess.Rec.Marked && sess.Rec.FramesSeen == 0 && reason != Loc.T("log.capture_lost"))

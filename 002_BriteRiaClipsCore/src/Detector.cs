@@ -312,11 +312,11 @@ public sealed class Detector
         }
         if (hs.Count < 3) return new List<Hit>();
         // Cluster the components around their median centroid height.
-        double[] ys = hs.Select(g => g.Item2).OrderBy(v => v).ToArray();
+        double[] ys = hs.Select(g => g.Cy).OrderBy(v => v).ToArray();
         double med = ys.Length % 2 == 1 ? ys[ys.Length / 2] : (ys[ys.Length / 2 - 1] + ys[ys.Length / 2]) / 2;
-        List<(double Cx, double Cy)> cl = hs.Where(g => Math.Abs(g.Item2 - med) <= 0.2 * H).ToList();
+        List<(double Cx, double Cy)> cl = hs.Where(g => Math.Abs(g.Cy - med) <= 0.2 * H).ToList();
         if (cl.Count < 3) return new List<Hit>();
-        double meanX = cl.Average(g => g.Item1);
+        double meanX = cl.Average(g => g.Cx);
         // Centroids are band-relative, so the band's left edge is added before comparing with the
         // row centre.
         if (Math.Abs(meanX + Math.Max(0, c0) - cx) > 1.8 * H) return new List<Hit>();

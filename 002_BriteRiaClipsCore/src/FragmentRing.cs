@@ -16,7 +16,7 @@ public sealed class FragmentRing
     private readonly LinkedList<Frag> _frags = new();
     private readonly object _gate = new();
     private volatile byte[] _init = [];
-    private readonly List<(FragmentRing Owner, double End)> _pins = new();
+    private readonly List<(FragmentRing Ring, double End)> _pins = new();
     public FragmentRing(double keepSecs, string? folder)
     {
         _keepSecs = keepSecs;
@@ -98,7 +98,7 @@ public sealed class FragmentRing
             _frags.AddLast(node);
             // Walked backwards so RemoveAt doesn't skip an entry.
             for (int i = _pins.Count - 1; i >= 0; i--)
-                if (t < _pins[i].End) _pins[i].Owner.Adopt(node);
+                if (t < _pins[i].End) _pins[i].Ring.Adopt(node);
                 else _pins.RemoveAt(i); // past the pinned end
             // Example: keeping 30 s, adding t=100 drops fragments before 70; pins keep their own
             // references.

@@ -106,7 +106,7 @@ public static class GpuMark
     /// Not for the rest of this run but for <b>this</b> ffmpeg + driver + encoder: the answer is stored as
     /// <see cref="Unstable"/> on disk until one of them changes. Falls back to <see cref="Disable"/> when no key can be made.
     /// </summary>
-    public static void Unsafe(string ffmpeg, string encoder, string why)
+    public static void MarkUnstable(string ffmpeg, string encoder, string why)
     {
         var key = Key(ffmpeg, encoder);
         if (key is null) { Disable(why); return; }

@@ -144,11 +144,11 @@ public sealed class KillCaption
             0, 0, InterpolationFlags.Cubic);
 
         // Lift the bright glyphs off the panel, then turn them into dark text on white.
-        using var bridged = Cv2.GetStructuringElement(MorphShapes.Ellipse, new Size(21, 21));
+        using var kernel = Cv2.GetStructuringElement(MorphShapes.Ellipse, new Size(21, 21));
         using var wiped = new Mat();
         // The top-hat keeps bright detail smaller than the 21 by 21 ellipse and removes the
         // broader panel behind it.
-        Cv2.MorphologyEx(big, wiped, MorphTypes.TopHat, bridged);
+        Cv2.MorphologyEx(big, wiped, MorphTypes.TopHat, kernel);
         using var mask = new Mat();
         // With Otsu the given threshold of 0 is ignored and one is chosen from the histogram.
         // BinaryInv makes the glyphs dark on white.
@@ -166,10 +166,10 @@ public sealed class KillCaption
     }
 
     /// <summary>
-    /// The verdict of the line that matches a phrase after <paramref name="skull"/>
-    /// earlier matching lines; Unknown when there is no such line.
+    /// The verdict of the line that matches a phrase after <paramref name="earlier"/>
+    /// other matching lines; Unknown when there is no such line.
     /// </summary>
-    public Verdict Judge(IEnumerable<string> lines, int skull = 0)
+    public Verdict Judge(IEnumerable<string> lines, int earlier = 0)
     {
         var seen = 0; // lines that matched a phrase so far
         foreach (var raw in lines)
@@ -179,7 +179,7 @@ public sealed class KillCaption
             var v = _kill.Any(c => Near(c, l)) ? Verdict.Kill : _reject.Any(c => Near(c, l)) ? Verdict.Reject : Verdict.Unknown;
             // Only lines that match a phrase advance the count; unmatched lines are skipped
             // without counting.
-            if (v != Verdict.Unknown && seen++ == skull) return v;
+            if (v != Verdict.Unknown && seen++ == earlier) return v;
         }
 
         return Verdict.Unknown;
@@ -200,10 +200,10 @@ public sealed class KillCaption
     /// Whether the phrase occurs somewhere in the line with at most a sixth of
     /// its own length in edits.
     /// </summary>
-    private static bool Near(string caption, string line)
+    private static bool Near(string phrase, string line)
     {
         if (line.Length == 0) return false;
-        var n = caption.Length;
+        var n = phrase.Length;
         // Integer division: phrases of four or five letters must match exactly, and a 12-letter
         // phrase allows 2 edits.
         var tolerance = n / 6;
@@ -216,7 +216,7 @@ public sealed class KillCaption
         {
             cur[0] = i;
             for (var j = 1; j <= line.Length; j++)
-                cur[j] = Math.Min(Math.Min(prev[j] + 1, cur[j - 1] + 1), prev[j - 1] + (caption[i - 1] == line[j - 1] ? 0 : 1));
+                cur[j] = Math.Min(Math.Min(prev[j] + 1, cur[j - 1] + 1), prev[j - 1] + (phrase[i - 1] == line[j - 1] ? 0 : 1));
             (prev, cur) = (cur, prev);
         }
 

@@ -155,7 +155,7 @@ public static partial class KillFeed
         var box = _scale;
         // The box is read once, so a Use that resets the scale mid-call cannot mix scales within
         // this read.
-        var scalesA = box is null ? spec.Scales : [box.Value];
+        var scales = box is null ? spec.Scales : [box.Value];
         var weapons = icons.Where(i => i.Modifier is null).ToList();
         if (weapons.Count == 0) return null;
 
@@ -172,7 +172,7 @@ public static partial class KillFeed
             if (band.Height < wd / 2) break;
             using var bandMat = new Mat(roi, band);
             var (icon, (v, xAt, scale)) = weapons
-                .Select(i => (i, m: Match(bandMat, i, res, scalesA)))
+                .Select(i => (i, m: Match(bandMat, i, res, scales)))
                 .OrderByDescending(x => x.m.v)
                 .First();
             if (v < 0.6) continue;
@@ -189,10 +189,10 @@ public static partial class KillFeed
             Cv2.Resize(text, up, new OpenCvSharp.Size((int)(text.Width * tScale), (int)(text.Height * tScale)), 0, 0, InterpolationFlags.Cubic);
             // Top-hat, THEN threshold: bright strokes are kept against a variable background.
             using var kernel = Cv2.GetStructuringElement(MorphShapes.Ellipse, new OpenCvSharp.Size(21, 21));
-            using var shut = new Mat();
-            Cv2.MorphologyEx(up, shut, MorphTypes.TopHat, kernel);
+            using var topHat = new Mat();
+            Cv2.MorphologyEx(up, topHat, MorphTypes.TopHat, kernel);
             using var bin = new Mat();
-            Cv2.Threshold(shut, bin, 0, 255, ThresholdTypes.Otsu | ThresholdTypes.BinaryInv);
+            Cv2.Threshold(topHat, bin, 0, 255, ThresholdTypes.Otsu | ThresholdTypes.BinaryInv);
             var txt = string.Join(" ", Weapons.ReadLines(bin).Select(l => l.Text));
             var dist = DistanceOf(txt);
             if (!dist.HasValue)

@@ -103,7 +103,7 @@ public sealed class KillTracker
                 // Sprite centres are stored, with half the widest sprite as tolerance, for OnRow
                 // to compare later rows against.
                 _row = hits is { Count: > 0 }
-                    ? hits.Select(h => (double)h.X + h.W / 2.0).ToArray() : [];
+                    ? hits.Select(h => h.X + h.W / 2.0).ToArray() : [];
                 _slack = hits is { Count: > 0 } ? hits.Max(h => h.W) / 2.0 : 0;
                 Current ??= new KillEvent(_candT);
                 Current.Kills += delta;

@@ -35,7 +35,7 @@ public sealed class LiveSession
     private KillCaption? _caption;
 
     private (DeathWatch Watch, DetectionEvent Ev)? _death;
-    private readonly List<(double T, double V)> _away = new();
+    private readonly List<(double From, double To)> _away = new();
     private double? _focusFrom, _awayFrom;
     private DeathPin? _deathPin;
     private const int DeathEvery = 10;
@@ -56,18 +56,18 @@ public sealed class LiveSession
 
     /// <summary>Frame offsets of the weapon reads, counted from the first one.</summary>
     private static readonly int[] HudFrames = Weapons.ReadAfter
-        .Select(d => (int)Math.Round((d - Weapons.ReadAfter[0]) * 10)).ToArray();
+        .Select(d => (int)Math.Round((d - Weapons.ReadAfter[0]) * Recorder.DetectFps)).ToArray();
     private static readonly int[] FeedFrames = KillFeed.ReadAfter
-        .Select(d => (int)Math.Round(d * 10)).ToArray();
+        .Select(d => (int)Math.Round(d * Recorder.DetectFps)).ToArray();
     /// <summary>And the captions that say who each kill belongs to.</summary>
     private static readonly int[] CaptionFrames = KillCaption.ReadAfter
-        .Select(d => (int)Math.Round(d * 10)).ToArray();
+        .Select(d => (int)Math.Round(d * Recorder.DetectFps)).ToArray();
 
     /// <summary>A kill awaiting accounting frames: the caption can only be read when the frame it
     /// falls on passes, and the weapon only after <see cref="Weapons.ReadAfter"/> has. <paramref
-    /// name="Skull"/> is how many phrase lines of the caption come before this kill's, as <see
+    /// name="Earlier"/> is how many phrase lines of the caption come before this kill's, as <see
     /// cref="KillCaption.Judge"/> counts them.</summary>
-    private sealed record PendingKill(KillRead Read, int Frame, Rect? Band, int Skull);
+    private sealed record PendingKill(KillRead Read, int Frame, Rect? Band, int Earlier);
 
     /// <summary>What the flyout pinned at the moment a death happened.</summary>
     private sealed record DeathPin(FragmentRing Pin, double BaseT, double? Shift,
@@ -227,14 +227,14 @@ public sealed class LiveSession
         // HasDetection, so a non-null _det means the profile and tracker are already set.
         _det = p.NewDetector(k, _s, _height);
         _caption = Weapons.Available ? KillCaption.For(k, SystemInfo.GameLanguage()) : null;
-        if (_s.DeathClips && p.Death is { } d0)
+        if (_s.DeathClips && p.Death is { } deathEvent)
         {
-            var w = new DeathWatch(d0, p.RefHeight, _width, _height);
-            if (w.Usable) _death = (w, d0);
+            var w = new DeathWatch(deathEvent, p.RefHeight, _width, _height);
+            if (w.Usable) _death = (w, deathEvent);
             else w.Dispose();
         }
-        if (_s.DeathClips) Log.Info(_death is { } d1
-            ? $"own-death clips on ({(d1.Watch.Confirmed ? "downed screen + respawn screen" : "downed screen alone")})"
+        if (_s.DeathClips) Log.Info(_death is { } death
+            ? $"own-death clips on ({(death.Watch.Confirmed ? "downed screen + respawn screen" : "downed screen alone")})"
             : "own-death clips: the detection profile has no usable death event");
         if (_caption != null)
             Log.Info($"assists and team kills told apart by the caption ({_caption.Lang})");
@@ -336,14 +336,14 @@ public sealed class LiveSession
         // The loop walks backwards so RemoveAt(i) does not skip the next entry.
         for (int i = _pending.Count - 1; i >= 0; i--)
         {
-            var (r, frame, band, skull) = _pending[i];
+            var (r, frame, band, earlier) = _pending[i];
             int f = n - frame;
             if (band is { } b && _caption is { } cap)
             {
                 int ci = Array.IndexOf(CaptionFrames, f);
                 // Each caption frame is another try, made only while the kill is still unjudged.
                 if (ci >= 0 && !r.Checked.IsSet)
-                    PostCaption(r, cap, new Mat(full, b).Clone(), ci, skull);
+                    PostCaption(r, cap, new Mat(full, b).Clone(), ci, earlier);
             }
             // Each area is needed from a different set of reads, so each is cut where it applies
             // instead of the HUD's set covering the whole frame.
@@ -379,7 +379,7 @@ public sealed class LiveSession
     /// nowhere to wait, so a read that cannot be queued is dropped rather than blocking the
     /// close, and its kill counts as checked.
     /// </summary>
-    private void PostCaption(KillRead r, KillCaption cap, Mat band, int i, int skull)
+    private void PostCaption(KillRead r, KillCaption cap, Mat band, int i, int earlier)
     {
         int h = _height;
         try
@@ -391,7 +391,7 @@ public sealed class LiveSession
                 {
                     if (r.Checked.IsSet) return;       // judged from an earlier frame already
                     var lines = cap.ReadLines(band, h);
-                    var verdict = KillCaption.Decide(cap.Judge(lines, skull), i);
+                    var verdict = KillCaption.Decide(cap.Judge(lines, earlier), i);
                     // An undecided read leaves Checked unset, so the next caption frame tries
                     // again.
                     if (verdict == KillCaption.Verdict.Unknown) return;
@@ -511,7 +511,7 @@ public sealed class LiveSession
             if (_focusFrom is not { } f || start < f - 1) return null;   // started before the clock did
             // An away span that is still open and began before the window's end also counts.
             if (_awayFrom is { } a && a < end) return false;
-            return !_away.Any(x => x.T < end && x.V > start);
+            return !_away.Any(x => x.From < end && x.To > start);
         }
     }
 
@@ -652,7 +652,7 @@ public sealed class LiveSession
                 // What the sidecar is told, like the write above, has to be the time it was cut from.
                 var focused = kept is { } k ? Focused(k.Start, k.End)
                             : saved is { } sv ? Focused(sv, end) : null;
-                if (saved is { } sp)
+                if (saved is not null)
                 {
                     File.Move(raw, tmp, overwrite: true);
                     var clip = _lib.Add(_s, tmp, "DEATH", 0, "death", new List<double>(),
@@ -688,7 +688,7 @@ public sealed class LiveSession
                                    "." + Path.GetFileNameWithoutExtension(tmp) + ".raw.mp4");
             bool marked = Rec.Marked;
             bool finish = ClipTools.NeedsFinish(_s, marked);
-            if (Rec.SaveClip(start, stop, raw, 15, faststart: !finish) is { } spmk)
+            if (Rec.SaveClip(start, stop, raw, 15, faststart: !finish) is not null)
             {
                 File.Move(raw, tmp, overwrite: true);
                 var clip = _lib.Add(_s, tmp, "MANUAL", 0, "manual", new List<double>(),

@@ -30,13 +30,13 @@ public sealed class Mp4Splitter
         {
             long size = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(_buf.AsSpan(pos));
             string kind = System.Text.Encoding.ASCII.GetString(_buf, pos + 4, 4);
-            int total = 8;
+            int header = 8;
             if (size == 1)
             {
                 // The 64-bit size can't be read until all 16 header bytes have arrived.
                 if (_len - pos < 16) break;
                 size = (long)System.Buffers.Binary.BinaryPrimitives.ReadUInt64BigEndian(_buf.AsSpan(pos + 8));
-                total = 16;
+                header = 16;
             }
 
             // Size 0 (box runs to end of stream) can't be framed in a growing stream, so it throws
@@ -55,14 +55,14 @@ public sealed class Mp4Splitter
                     // Clears the cached bytes so Init includes the box just written.
                     _initBytes = null;
                     // The header is stripped because VideoTrack walks the moov's children.
-                    if (kind == "moov") _track = Mp4Boxes.VideoTrack(box[total..].ToArray());
+                    if (kind == "moov") _track = Mp4Boxes.VideoTrack(box[header..].ToArray());
                     break;
                 case "moof":
                     _moof = box.ToArray();
                     _moofT = null;
                     // Fragments seen before the moov, or without the video track, get no time and
                     // are dropped at their mdat.
-                    if (_track is { } tk && Mp4Boxes.FragmentTime(_moof[total..], tk.Id) is ulong dt)
+                    if (_track is { } tk && Mp4Boxes.FragmentTime(_moof[header..], tk.Id) is ulong dt)
                         _moofT = (double)dt / tk.Scale;
                     break;
                 case "mdat":

@@ -105,7 +105,7 @@ public sealed partial class Recorder(Settings s, int outputIdx, nint hmonitor, s
 
    /// <summary>Seconds kept in the ring.</summary>
    public static double RingSeconds(Settings s)
-      => Math.Max(s.BeforeS + 45 + s.AfterS, Math.Max(s.ManualSecs, 0)) + 12;
+      => Math.Max(s.BeforeS + KillTracker.MaxEvent + s.AfterS, Math.Max(s.ManualSecs, 0)) + 12;
 
    /// <summary>Marks a clip that reads the ring; Stop waits for it.</summary>
    public void BeginCut() => Interlocked.Increment(ref _cuts);
@@ -132,7 +132,7 @@ public sealed partial class Recorder(Settings s, int outputIdx, nint hmonitor, s
       // The detection branch does no scaling, so a detection frame is one gray byte per pixel at
       // the capture size. ReadFrames reads exactly width * height bytes, e.g. 2,073,600 for
       // 1920x1080. Any other size would shift every later frame.
-      var dim = $"[0:v]split=2[e0][d0];[e0]{mark}{EncChain(s.Encoder)}[enc];" +
+      var graph = $"[0:v]split=2[e0][d0];[e0]{mark}{EncChain(s.Encoder)}[enc];" +
          $"[d0]fps={DetectFps},hwdownload,format=bgra,format=gray[det]";
 
       List<string> inputs = ["-hide_banner", "-loglevel", "error", "-y", "-progress", "pipe:2",
@@ -155,16 +155,16 @@ public sealed partial class Recorder(Settings s, int outputIdx, nint hmonitor, s
          if (mixed.Count == 0) mixed = [.. Enumerable.Range(0, Tracks.Count)];
          // True only when both Game and System are in the mix; then the mix source replaces the
          // two.
-         var one = mixed.Any(i => Tracks[i].Key == "Game") && mixed.Any(i => Tracks[i].Key == "System");
+         var gameAndSystem = mixed.Any(i => Tracks[i].Key == "Game") && mixed.Any(i => Tracks[i].Key == "System");
          // Game and system both in the mix: the output without our own sounds takes their place
-         if (_mixSource is not null && one)
+         if (_mixSource is not null && gameAndSystem)
             mixed = [Tracks.Count, .. mixed.Where(i => Tracks[i].Key is not ("Game" or "System"))];
          // Every mixed input is brought to 48 kHz float stereo so amix gets one format.
-         dim += string.Concat(mixed.Select(i => $";[{i + 1}:a]aresample=48000,aformat=sample_fmts=fltp:" +
+         graph += string.Concat(mixed.Select(i => $";[{i + 1}:a]aresample=48000,aformat=sample_fmts=fltp:" +
             $"channel_layouts=stereo[m{i}]"));
          // amix needs at least two inputs, so a single one passes through anull. normalize=0 keeps
          // each input's level instead of dividing by the input count.
-         dim += ";" + string.Concat(mixed.Select(i => $"[m{i}]"))
+         graph += ";" + string.Concat(mixed.Select(i => $"[m{i}]"))
             + (mixed.Count == 1 ? "anull[amix]" : $"amix=inputs={mixed.Count}:normalize=0[amix]");
          maps.AddRange(["-map", "[amix]"]);
          // Output audio order is the mix, then every track in Tracks order. The mix source is
@@ -173,7 +173,7 @@ public sealed partial class Recorder(Settings s, int outputIdx, nint hmonitor, s
          for (var i = 0; i < Tracks.Count; i++) maps.AddRange(["-map", $"{i + 1}:a"]);
       }
       // The video is mapped first, so it is stream 0 of the fragments and of the clips.
-      List<string> args = [.. inputs, "-filter_complex", dim, "-map", "[enc]", .. maps];
+      List<string> args = [.. inputs, "-filter_complex", graph, "-map", "[enc]", .. maps];
       if (Tracks.Count > 0)
       {
          // The fragments carry the titles already: clips remux the same byte ranges and keep their metadata
@@ -204,7 +204,7 @@ public sealed partial class Recorder(Settings s, int outputIdx, nint hmonitor, s
          var self = Environment.ProcessId;
          // When WXPC_SELF_IN_MIX is "1", both the mix source and the own-process loopback are
          // skipped.
-         var noSelf = Environment.GetEnvironmentVariable("WXPC_SELF_IN_MIX") == "1";
+         var selfInMix = Environment.GetEnvironmentVariable("WXPC_SELF_IN_MIX") == "1";
          if (GamePid() is { } pid)
          {
             try
@@ -214,7 +214,7 @@ public sealed partial class Recorder(Settings s, int outputIdx, nint hmonitor, s
                // MixHasGameAndSystem repeats the selection Cmd makes, including its fall back to
                // every track when none is picked, so a change to one needs the other. A game pid
                // equal to our own gets no separate mix source.
-               if (pid != self && !noSelf && MixHasGameAndSystem(_s))
+               if (pid != self && !selfInMix && MixHasGameAndSystem(_s))
                {
                   try { _mixSource = AudioTrack.Process("Mix", self, false); }
                   catch (Exception e) { Log.Warn("mix without our own sounds unavailable (" + e.Message + "): save cues may be heard in clips"); }
@@ -231,7 +231,7 @@ public sealed partial class Recorder(Settings s, int outputIdx, nint hmonitor, s
          }
          // This applies only without a chosen output device; a chosen device goes straight to its
          // loopback below.
-         if (Tracks.Count == 0 && string.IsNullOrEmpty(_s.AudioDevice) && !noSelf)
+         if (Tracks.Count == 0 && string.IsNullOrEmpty(_s.AudioDevice) && !selfInMix)
          {
             try { Tracks.Add(AudioTrack.Process("System", self, false)); }
             catch (Exception e) { Log.Warn("process loopback unavailable (" + e.Message + "): the output device as one track"); }
@@ -386,7 +386,7 @@ public sealed partial class Recorder(Settings s, int outputIdx, nint hmonitor, s
    /// without being hung.</summary>
    bool GameInFront()
    {
-      var exe = SystemInfo.ForegroundExe().Item2;
+      var exe = SystemInfo.ForegroundExe().exe;
       return _s.GameExesList.Any(g => string.Equals(g, exe, StringComparison.OrdinalIgnoreCase));
    }
 

@@ -213,7 +213,7 @@ public partial class MainWindow : Window
 
         LibraryChanged += () => Home.ReloadRecent();
         PendingChanged += () => Home.RefreshPending();
-        Ctl.Detection += Home.OnDetection;
+        Ctl.DetectionState += Home.OnDetection;
         Account.SignedOut += () => Dispatcher.BeginInvoke(OnSignedOut);
         AccountUi();
         _profileTimer.Tick += (_, _) => { if (!SnapshotMode) CheckAccount(); };
