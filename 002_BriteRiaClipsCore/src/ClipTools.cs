@@ -301,7 +301,7 @@ public static class ClipTools
                     "scale=1920:1080:force_original_aspect_ratio=decrease,pad=1920:1080:(ow-iw)/2:(oh-ih)/2,setsar=1,fps=60,format=yuv420p";
             var a = "aresample=48000,aformat=channel_layouts=stereo";
             // A clip that already carries the watermark does not get a second one.
-            var mark1 = s.Watermark && !clip.Watermarked;
+            var addMark = s.Watermark && !clip.Watermarked;
             if (fade)
             {
                 // Fades last at most a quarter of the part, so a 0.5 s part gets 0.125 s on each
@@ -319,13 +319,13 @@ public static class ClipTools
             // Every part needs an audio track, or the stream-copied join drops audio for the whole montage.
             if (!info.HasAudio)
                 cmd.AddRange(["-f", "lavfi", "-i", "anullsrc=r=48000:cl=stereo"]);
-            if (mark1)
+            if (addMark)
                 cmd.AddRange(["-i", mark!.File]);
             // With the per-clip picker, the chosen tracks come out as one mix instead of through -map 0:a:0.
             var picked = info.HasAudio ? AudioPick.Streams(info.Audio, cuts[i].Audio) : null;
             var graph = new List<string>();
             List<string> flow;
-            if (!mark1)
+            if (!addMark)
                 flow = ["-map", "0:v:0", "-vf", v];
             else
                 // The overlay takes a second input, so it goes into the shared -filter_complex graph instead of -vf.

@@ -129,7 +129,7 @@ public sealed class DetectionProfile
     public static JsonNode LocalDeathJson(string file)
     {
         var dir = Path.GetDirectoryName(file)!;
-        var json = JsonNode.Parse(System.IO.File.ReadAllText(file))!;
+        var json = JsonNode.Parse(File.ReadAllText(file))!;
         // Templates of the main, confirm and hold stages; a missing section is skipped.
         foreach (var t in new[] { json["templates"], json["confirm"]?["templates"],
             json["hold"]?["templates"] })
@@ -137,7 +137,7 @@ public sealed class DetectionProfile
             foreach (var e in t?.AsArray() ?? new JsonArray())
                 if (e!["png"] == null)
                     e["png"] = Convert.ToBase64String(
-                        System.IO.File.ReadAllBytes(Path.Combine(dir, (string)e["name"]! + ".png")));
+                        File.ReadAllBytes(Path.Combine(dir, (string)e["name"]! + ".png")));
         }
         return json;
     }

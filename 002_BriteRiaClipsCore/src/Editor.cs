@@ -51,13 +51,13 @@ public static class Editor
                 // Capped at 720 lines and 60 fps. CUDA scaling keeps the frames on the GPU.
                 cuda ? "scale_cuda=-2:'min(720,ih)':format=nv12"
                      : "scale=-2:'min(720,ih)',format=yuv420p" }.Where(x => x.Length > 0));
-            List<string> cuda_ = cuda ? ["-hwaccel", "cuda", "-hwaccel_output_format", "cuda"] : [];
+            List<string> hwDecode = cuda ? ["-hwaccel", "cuda", "-hwaccel_output_format", "cuda"] : [];
             // The encoder choice depends only on the setting, so on the CPU-decode retry the GPU
             // encoder stays in place.
             List<string> venc = gpu ? ["-c:v", "h264_nvenc", "-preset", "p1", "-cq", "26"] : Ff.MfArgs("quality", "41");
             // The first video track and, when there is one, the first audio track.
             var r = Ff.Run(s.Ffmpeg, ["-hide_banner", "-loglevel", "error", "-y",
-                .. cuda_, "-i", c.Path, "-map", "0:v:0", "-map", "0:a:0?", "-vf", vf, .. venc,
+                .. hwDecode, "-i", c.Path, "-map", "0:v:0", "-map", "0:a:0?", "-vf", vf, .. venc,
                 "-g", "15", "-c:a", "aac", "-b:a", "128k", "-movflags", "+faststart", part]);
             if (r.ExitCode == 0 && File.Exists(part))
             {
@@ -137,10 +137,10 @@ public static class Editor
                 watermark: wm, exact: true, pick: cut.Audio))
             return null;
         // The kill details follow the kills kept in the range; a kill without one gets an empty entry.
-        var kept = src.Hits;
+        var details = src.Hits;
         // Kill details are matched to kills by position in the source list, so index i picks the
         // detail of the i-th kill.
-        var hs = kept != null ? hits.Select(x => x.i < kept.Count ? kept[x.i] : new KillHit("", [], 0)).ToList() : null;
+        var hs = details != null ? hits.Select(x => x.i < details.Count ? details[x.i] : new KillHit("", [], 0)).ToList() : null;
         // Offsets are rebased to the cut's clock: a kill at 45.0 s in a cut starting at 40.0 s
         // becomes 5.0 s.
         return lib.Add(s, path, tag, hits.Count, src.Source, hits.Select(h => h.at - cut.In).ToList(),

@@ -97,7 +97,7 @@ public static class Export
     {
         dur = Math.Max(0.5, dur);
         int height;
-        int video = 0, scale = 60, audio = 192;
+        int video = 0, fps = 60, audio = 192;
         if (kind.LimitMb > 0)
         {
             // This is the kbps budget for the whole file: 92% of the cap, less 30 kB and 1 kB per
@@ -110,7 +110,7 @@ public static class Export
             // too long.
             if (video < 250) return null;
             height = video >= 5000 ? 1080 : video >= 2800 ? 720 : video >= 1400 ? 540 : 360;
-            scale = video >= 2800 ? 60 : 30;
+            fps = video >= 2800 ? 60 : 30;
             // The video rate is capped per height, so 720p never exceeds 7000 kbps however short
             // the clip.
             video = Math.Min(video, height == 1080 ? 12000 : height == 720 ? 7000 : height == 540 ? 4000 : 2000);
@@ -121,12 +121,12 @@ public static class Export
         {
             // Width is the short side, e.g. 1080x1920. Sources under 1080 lines stop at 720x1280.
             int h = srcH >= 1080 ? height : Math.Min(height, 720);
-            return new Plan(h, Even(h * 16.0 / 9), scale, video, audio);
+            return new Plan(h, Even(h * 16.0 / 9), fps, video, audio);
         }
         // A 1440x1080 source at height 720 gives 960x720.
         int eh = srcH > 0 ? Math.Min(height, Even(srcH)) : height;  // never beyond native resolution
         int ew = srcH > 0 ? Even((double)srcW * eh / srcH) : Even(eh * 16.0 / 9);
-        return new Plan(ew, eh, scale, video, audio);
+        return new Plan(ew, eh, fps, video, audio);
     }
 
     private static List<string> VideoArgs(Settings s, Plan p)
@@ -138,14 +138,14 @@ public static class Export
             return [.. ClipTools.CompactEncoder(s, "compact"), .. rest];
 
         // Peak rate and buffer are both twice the target.
-        string key = $"{p.VideoKbps}k", max = $"{p.VideoKbps * 2}k", buf = $"{p.VideoKbps * 2}k";
+        string rate = $"{p.VideoKbps}k", max = $"{p.VideoKbps * 2}k", buf = $"{p.VideoKbps * 2}k";
         if (s.Encoder.EndsWith("_nvenc"))
             return ["-c:v", "h264_nvenc", "-preset", "p5", "-tune", "hq", "-rc", "vbr", "-multipass", "fullres",
-                "-spatial-aq", "1", "-b:v", key, "-maxrate", max, "-bufsize", buf, .. rest];
+                "-spatial-aq", "1", "-b:v", rate, "-maxrate", max, "-bufsize", buf, .. rest];
         if (s.Encoder.EndsWith("_amf"))
-            return ["-c:v", "h264_amf", "-quality", "quality", "-rc", "vbr_peak", "-b:v", key, "-maxrate", max,
+            return ["-c:v", "h264_amf", "-quality", "quality", "-rc", "vbr_peak", "-b:v", rate, "-maxrate", max,
                 "-bufsize", buf, .. rest];
-        return [.. Ff.MfArgs("cbr", key), .. rest];
+        return [.. Ff.MfArgs("cbr", rate), .. rest];
     }
 
     /// <summary>Encodes a finished file then enforces the size cap with up to two rescales.
@@ -209,15 +209,15 @@ public static class Export
         // Never raise the frame rate above the source.
         string fps = $"fps='min(source_fps,{plan.Fps})'";
         // Colour tags are fixed before the other filters.
-        string disk = ClipTools.FixColorTags(info);
-        string vf = string.Join(",", new[] { disk, crop, fps, $"scale={plan.Width}:{plan.Height}", "setsar=1" }.Where(x => x.Length > 0));
+        string colorFix = ClipTools.FixColorTags(info);
+        string vf = string.Join(",", new[] { colorFix, crop, fps, $"scale={plan.Width}:{plan.Height}", "setsar=1" }.Where(x => x.Length > 0));
         string chain = $"[0:v]{vf}";
         // MONEY HUD on vertical: cut the banner from the full frame and paste it into the
         // top-right corner of the crop, before the watermark is applied.
         if (money)
         {
             // fps runs before split, so both branches carry identical frames for the overlay.
-            string fullVf = string.Join(",", new[] { disk, fps }.Where(x => x.Length > 0));
+            string fullVf = string.Join(",", new[] { colorFix, fps }.Where(x => x.Length > 0));
             string cropVf = string.Join(",", new[] { crop, $"scale={plan.Width}:{plan.Height}", "setsar=1" }.Where(x => x.Length > 0));
             // The trailing null filter leaves the chain open, so the watermark label or format
             // filter is appended exactly as on the plain path.
@@ -242,13 +242,13 @@ public static class Export
 
         // With NVENC the first attempt also decodes with CUDA. The second attempt drops only the
         // hardware decode.
-        foreach (bool nvenc in s.Encoder.EndsWith("_nvenc") ? new[] { true, false } : new[] { false })
+        foreach (bool cuda in s.Encoder.EndsWith("_nvenc") ? new[] { true, false } : new[] { false })
         {
             if (cancel.IsCancellationRequested) return false;
             List<string> args =
             [
                 "-hide_banner", "-loglevel", "error", "-y",
-                .. nvenc ? new[] { "-hwaccel", "cuda" } : [],
+                .. cuda ? new[] { "-hwaccel", "cuda" } : [],
                 .. start > 0 ? new[] { "-ss", Ff.Inv(start, 3) } : [],
                 "-i", src, .. inputs,
                 "-t", Ff.Inv(length, 3), "-filter_complex", graph,

@@ -49,12 +49,12 @@ public static class Ff {
 
     private static readonly Dictionary<int, string> GpuPriorityNames = new()
         { [5] = "realtime", [4] = "high", [3] = "above normal" };
-    /// True while any background ffmpeg/ffprobe run is alive.
-    private static int _running;
     /// <summary>
     /// The counter is raised before RunOne and lowered in finally, so a throwing run still leaves
     /// it balanced.
     /// </summary>
+    private static int _running;
+    /// True while any background ffmpeg/ffprobe run is alive.
     public static bool Working => Volatile.Read(ref _running) > 0;
 
     public static RunResult Run(string exe, IEnumerable<string> args, double timeoutS = 60,

@@ -28,7 +28,7 @@ public sealed partial class Finisher
     public (double? Progress, DateTime? RetryAt) StateOf(Clip c)
     { lock (_gate) return (_working.TryGetValue(c.Id, out var p) ? p : null,
                             _retry.TryGetValue(c.Id, out var r) && r.next > DateTime.Now ? r.next : null); }
-    private CancellationTokenSource? _queueCts;
+    private CancellationTokenSource? _runCts;
     public event Action<Clip>? Finished;
     public event Action? Changed;
 
@@ -36,7 +36,7 @@ public sealed partial class Finisher
     { _s = s; _lib = lib; _busy = busy; new Thread(Bg.Guard(Loop)) { IsBackground = true, Name = "finisher", Priority = ThreadPriority.Lowest }.Start(); }
 
     public void Kick() => _wake.Set();
-    public void Pause() { lock (_gate) _queueCts?.Cancel(); }
+    public void Pause() { lock (_gate) _runCts?.Cancel(); }
 
     private void Loop()
     {
@@ -60,11 +60,11 @@ public sealed partial class Finisher
             if (c == null) break;
             using var cts = new CancellationTokenSource();
             // Published under _gate so Pause can cancel the clip being run.
-            lock (_gate) _queueCts = cts;
+            lock (_gate) _runCts = cts;
             // Only a run that failed because it was cancelled ends the pass; a plain failure moves
             // on to the next due clip.
             try { if (!Run(lib, c, true, cts.Token) && cts.IsCancellationRequested) return; }
-            finally { lock (_gate) _queueCts = null; }
+            finally { lock (_gate) _runCts = null; }
             Thread.Sleep(500);
         }
     }

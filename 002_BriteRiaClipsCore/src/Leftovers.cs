@@ -10,7 +10,7 @@ namespace BriteRia.Clips.Core;
 /// </remarks>
 public static class Leftovers
 {
-    private static readonly string[] ExeFiles =
+    private static readonly string[] NoticeFiles =
         { "Onest-OFL.txt", "LibVLC-LGPL.txt", "FFmpeg-*.txt", "THIRD-PARTY-NOTICES.txt" };
 
     // The old self-managed FFmpeg folder: an exe plus exactly its own files, no subfolders. Anything that is not just those two
@@ -40,7 +40,7 @@ public static class Leftovers
                 // Shown in whole megabytes: 150,000,000 bytes shows as 143 MB.
                 removed.Add($"{oldFfmpeg} ({bytes / 1048576.0:F0} MB)");
             }
-            foreach (string name in ExeFiles)
+            foreach (string name in NoticeFiles)
             {
                 foreach (string f in Directory.GetFiles(exeDir, name, SearchOption.TopDirectoryOnly))
                 {

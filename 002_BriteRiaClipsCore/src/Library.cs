@@ -667,7 +667,7 @@ public sealed class Library
         // writing are left alone.
         DateTime old = DateTime.Now - TimeSpan.FromHours(1);
 
-        void Files(string dir, string pattern, SearchOption depth)
+        void DeleteOld(string dir, string pattern, SearchOption depth)
         {
             if (!Directory.Exists(dir))
             {
@@ -691,10 +691,10 @@ public sealed class Library
 
         try
         {
-            Files(Path.Combine(Paths.DataDir, "ram_tmp"), "cut_*", SearchOption.TopDirectoryOnly);
+            DeleteOld(Path.Combine(Paths.DataDir, "ram_tmp"), "cut_*", SearchOption.TopDirectoryOnly);
             foreach (string p in new[] { ".*.raw.mp4", ".*.finishing.mp4", "*.compressing.mp4" })
             {
-                Files(clipsDir, p, SearchOption.AllDirectories);
+                DeleteOld(clipsDir, p, SearchOption.AllDirectories);
             }
 
             if (Directory.Exists(clipsDir))

@@ -153,8 +153,8 @@ public static class MarkArt
         var lw = logo == null ? 0d : H * (double)logo.PixelWidth / logo.PixelHeight;
         // This is the text's x offset inside the margin: the logo's width plus 0.12 H, or 0
         // without a logo.
-        var gap = logo == null ? 0d : lw + H * Gap;
-        var maxTextW = maxW - 2 * margin - gap;
+        var textX = logo == null ? 0d : lw + H * Gap;
+        var maxTextW = maxW - 2 * margin - textX;
         // Shorten a row one text element at a time until it fits.
         var blocks = new List<(FormattedText FT, double Top)>();
         var y = 0d;
@@ -171,7 +171,7 @@ public static class MarkArt
             y += Box * l.Size * H;
         }
         var maxText = blocks.Count == 0 ? 0d : blocks.Max(x => x.FT.WidthIncludingTrailingWhitespace);
-        var cw = Math.Max(logo == null ? 0d : lw, blocks.Count == 0 ? 0d : gap + maxText);
+        var cw = Math.Max(logo == null ? 0d : lw, blocks.Count == 0 ? 0d : textX + maxText);
         var ch = Math.Max(logo == null ? 0 : H, y); // the logo's height == H, a text stack can be shorter
         // Shifts bind after +, so this rounds up to even: 201.3 gives 202, and 202 stays 202.
         var width = (int)Math.Ceiling(cw + 2 * margin) + 1 >> 1 << 1;
@@ -184,7 +184,7 @@ public static class MarkArt
             if (logo != null) dc.DrawImage(logo, new Rect(margin, margin, lw, H));
             // DrawText places the top of the text at the point, so Baseline is subtracted to put
             // the baseline at Top.
-            foreach (var (FT, Top) in blocks) dc.DrawText(FT, new Point(margin + gap, margin + Top - FT.Baseline));
+            foreach (var (FT, Top) in blocks) dc.DrawText(FT, new Point(margin + textX, margin + Top - FT.Baseline));
         }
         // At 96 DPI one WPF unit is one pixel. Pbgra32 is premultiplied BGRA, which is what Finish
         // expects.
@@ -240,15 +240,15 @@ public static class MarkArt
         var cw = logo == null ? 0d : ch * logo.PixelWidth / logo.PixelHeight;
         // Text height is 0.6c alone, 0.3c under the logo and 0.46c beside it.
         var tSize = !hasLine ? 0d : logo == null ? c * 0.6 : above ? c * 0.3 : c * 0.46;
-        var c2 = d.TextColor;
-        var brush = new SolidColorBrush(Color.FromArgb((byte)(c2 >> 24), (byte)(c2 >> 16), (byte)(c2 >> 8), (byte)c2));
+        var color = d.TextColor;
+        var brush = new SolidColorBrush(Color.FromArgb((byte)(color >> 24), (byte)(color >> 16), (byte)(color >> 8), (byte)color));
         brush.Freeze();
         var face = Face(out var caps);
         var text = hasLine ? new FormattedText(line, CultureInfo.InvariantCulture, FlowDirection.LeftToRight, face, tSize, brush, 1) : null;
         var tw = text?.WidthIncludingTrailingWhitespace ?? 0.0;
-        var cw2 = above || logo == null || !hasLine ? Math.Max(cw, tw) : cw + gap + tw;
+        var contentW = above || logo == null || !hasLine ? Math.Max(cw, tw) : cw + gap + tw;
         // Margins plus content, rounded up to even, with a minimum of 2.
-        var width = Math.Max(2, (int)Math.Ceiling(off * 2 + cw2 + 1) >> 1 << 1);
+        var width = Math.Max(2, (int)Math.Ceiling(off * 2 + contentW + 1) >> 1 << 1);
         var visual = new DrawingVisual();
         RenderOptions.SetBitmapScalingMode(visual, BitmapScalingMode.HighQuality);
         TextOptions.SetTextRenderingMode(visual, TextRenderingMode.Grayscale);
@@ -257,14 +257,14 @@ public static class MarkArt
             double x, tx, ty;
             if (above)
             {
-                x = off + (cw2 - cw) / 2;
-                tx = off + (cw2 - tw) / 2;
+                x = off + (contentW - cw) / 2;
+                tx = off + (contentW - tw) / 2;
                 // ty is the baseline, so the tops of the capitals start 0.1c below the logo.
                 ty = off + ch + c * 0.1 + caps * tSize;
             }
             else if (logo == null || !hasLine)
             {
-                x = off + (cw2 - cw) / 2;
+                x = off + (contentW - cw) / 2;
                 tx = off;
                 // The baseline sits half a cap height below the middle, which centres the capitals
                 // vertically.

@@ -31,7 +31,7 @@ public static class Paths
     public static string LogFile => Path.Combine(DataDir, "log.txt");
 
     /// <summary>Creates the per-user folders the rest of the program writes into.</summary>
-    public static void EnsureAssets()
+    public static void EnsureDirs()
     {
         Directory.CreateDirectory(AppDir);
         Directory.CreateDirectory(DataDir);

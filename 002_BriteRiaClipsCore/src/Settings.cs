@@ -122,7 +122,7 @@ public sealed class Settings
 
     public static Settings Load()
     {
-        Paths.EnsureAssets();
+        Paths.EnsureDirs();
         var fresh=false; var s=new Settings();
         // Import only when no current file exists. Saving the result stops it from importing
         // again.

@@ -8,7 +8,7 @@ using OpenCvSharp;
 
 namespace BriteRia.Clips.Core;
 
-/// <summary>Клиент HTTPS к сайту (/api/clips/*).</summary>
+/// <summary>HTTPS client for the site (/api/clips/*).</summary>
 public sealed class SiteApi
 {
     public static string DefaultBase => "https://clips-site.example";
@@ -32,8 +32,8 @@ public sealed class SiteApi
     public static string Version
         => typeof(SiteApi).Assembly.GetName().Version?.ToString(3) ?? "1.0.0";
 
-    /// <summary>Один запрос. 200/401/404 — штатные исходы; offline/5xx — одна
-    /// внятная ошибка. body — уже собранный JsonObject/JsonArray либо null.</summary>
+    /// <summary>One request. 200/401/404 are normal outcomes; offline/5xx give one
+    /// clear error. body is a ready JsonObject/JsonArray or null.</summary>
     private (HttpStatusCode code, JsonNode? json, string error) Send(
         HttpMethod method, string path, string? token = null, JsonNode? body = null)
     {
@@ -106,10 +106,9 @@ public sealed class SiteApi
         if (code == HttpStatusCode.OK && json?["access_token"] is { } tok)
             return (PollState.Approved, (string)tok!,
                 json["player"] is { } pl ? JsonSerializer.Deserialize<Player>(pl) : null);
-        var e = err;
         // err is "" for any answer below 400. A 200 without access_token therefore falls through
         // to the last arm and becomes Failed, not Pending.
-        return e switch
+        return err switch
         {
             "authorization_pending" => (PollState.Pending, null, null),
             "slow_down" => (PollState.SlowDown, null, null),
@@ -124,7 +123,7 @@ public sealed class SiteApi
 
     /// <summary>GET /api/clips/me. unauthorized is set when the token was
     /// rejected (401) — the caller must sign in again.</summary>
-    public (Player? player, bool can_publish_detection, bool unauthorized,
+    public (Player? player, bool canPublish, bool unauthorized,
             string error, PlayerProfile? profile, JsonNode? watermark,
             BradafenLink? bradafen, (Version? latest, int? unread) news) Me(string token)
     {
@@ -238,9 +237,9 @@ public sealed class SiteApi
         return null;
     }
 
-    /// <summary>Скачать url в path. При любой ошибке — false. Прогресс — доля
-    /// 0..1 на каждый чанк, cancel() проверяется перед записью каждого чанка;
-    /// true только если размер совпал с expected.</summary>
+    /// <summary>Downloads url to path. Any error gives false. Progress is the fraction
+    /// 0..1 after each chunk, and cancel() is checked before each chunk is written;
+    /// true only when the size matches expected.</summary>
     public bool DownloadTo(string url, string path, long expected,
         Action<double>? progress, Func<bool>? cancel)
     {
@@ -272,7 +271,7 @@ public sealed class SiteApi
                 total += n;
                 // Reading stops as soon as the body outgrows expected. When expected is 0, any
                 // non-empty body fails.
-                if (total > expected) return false;   // больше ожидаемого — не тот файл
+                if (total > expected) return false;   // more than expected: not the right file
                 // Progress is the fraction received. With expected 2,000,000, the first 65,536
                 // bytes report about 0.033.
                 if (progress != null) progress(expected > 0 ? (double)total / expected : 0);
@@ -288,9 +287,9 @@ public sealed class SiteApi
         }
     }
 
-    /// <summary>Публикация выпуска одним путём
+    /// <summary>Publishes a release in one go
     /// (POST → PUT chunk* → POST finish). progress(sent,total)
-    /// — для UI публикатора. Возвращает (ok, текст).</summary>
+    /// is for the publisher's UI. Returns (ok, text).</summary>
     public (bool ok, string message) UploadRelease(string token, JsonObject manifest,
         string exe, Action<long, long>? progress)
     {
@@ -373,9 +372,9 @@ public sealed class SiteApi
         }
     }
 
-    /// <summary>Как <see cref="Fetch(string)"/>, но не больше maxBytes: отказ —
-    /// по заголовку ещё до чтения, по счётчику принятых байтов — когда
-    /// заголовка нет. В обоих случаях — null.</summary>
+    /// <summary>Like <see cref="Fetch(string)"/>, but at most maxBytes: refused
+    /// by the header before reading, or by the count of bytes received when
+    /// there is no header. Either way, null.</summary>
     public byte[]? Fetch(string url, int maxBytes)
     {
         try
@@ -398,7 +397,7 @@ public sealed class SiteApi
             {
                 dst.Write(buf, 0, n);
                 // A body of exactly maxBytes is accepted; one byte more returns null.
-                if (dst.Length > maxBytes) return null;   // dst > потолка
+                if (dst.Length > maxBytes) return null;   // dst over the cap
             }
             return dst.ToArray();
         }
@@ -509,7 +508,7 @@ public sealed class SiteApi
         var scales = new Dictionary<string, double>();
         if (j["scales"] is JsonObject sc)
             foreach (var (k, v) in sc) if (v is not null) scales[k] = (double)v;
-        var p = new DetectionProfile
+        return new DetectionProfile
         {
             Events = events,
             RefHeight = (int?)j["template_ref_height"] ?? 1440,
@@ -522,7 +521,6 @@ public sealed class SiteApi
             KillFeed = j["killfeed"] is JsonObject kf ? KillFeedSpec.Parse(kf) : null,
             HudWeapon = j["hud_weapon"] is JsonObject hw ? HudWeaponArea.Parse(hw) : null,
         };
-        return p;
     }
 
     /// <summary>PUT /api/clips/detection — publish the player's detection
@@ -573,8 +571,8 @@ public sealed class SiteApi
                 ["png"] = Convert.ToBase64String(PngOf(p)),
             }).ToArray()),
         };
-        if (current?.Events.FirstOrDefault(e => e.Key == "kill")?.Raw is { } raw_ &&
-            raw_["reject_text"] is JsonObject rej)
+        if (current?.Events.FirstOrDefault(e => e.Key == "kill")?.Raw is { } killRaw &&
+            killRaw["reject_text"] is JsonObject rej)
             kill["reject_text"] = rej.DeepClone();
         // The kill event always comes first. Other events follow from Raw, and those without Raw
         // are dropped.

@@ -61,7 +61,7 @@ public static class SiteMark {
                 var logo = d.LogoSha256 is { } sha && File.Exists(LogoPath(sha)) ? LogoPath(sha) : null;
                 // A design with a logo is not usable until its verified logo is on disk.
                 if (d.Logo is not null && logo is null) return null;
-                return (d, logo, (string?)_nick);
+                return (d, logo, _nick);
             }
         }
     }
@@ -181,8 +181,8 @@ public static class SiteMark {
             return true;
         byte[]? bytes = api.Fetch(url, MaxLogoBytes);
         if (bytes is null) { Log.Warn($"watermark logo {url}: not downloaded (or over {MaxLogoBytes / 1024} KB)"); return false; }
-        string? ng = LogoProblem(bytes, sha);
-        if (ng is not null) { Log.Warn($"watermark logo {url}: {ng}"); return false; }
+        string? problem = LogoProblem(bytes, sha);
+        if (problem is not null) { Log.Warn($"watermark logo {url}: {problem}"); return false; }
 
         try {
             Directory.CreateDirectory(Dir);   // First write: create the folder ...

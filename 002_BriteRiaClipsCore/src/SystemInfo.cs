@@ -148,7 +148,7 @@ public static class SystemInfo {
             bool inSection = false;
             foreach (var raw in File.ReadLines(path)) {
                 var line = raw.Trim();
-                // Any header resets inInSection, so only Language= inside this exact,
+                // Any header resets inSection, so only Language= inside this exact,
                 // case-sensitive section counts. The first match wins.
                 if (line.StartsWith('[')) { inSection = line == "[/Script/WDGame.WDUserSettings]"; continue; }
                 if (!inSection || !line.StartsWith("Language=", StringComparison.OrdinalIgnoreCase)) continue;

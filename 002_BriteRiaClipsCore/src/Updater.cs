@@ -75,14 +75,14 @@ public static class Updater
         }
     }
 
-    static Version V(string s) => Version.TryParse(s, out var v) ? new Version(v.Major, v.Minor, Math.Max(0, v.Build)) : null;
+    static Version ParseVersion(string s) => Version.TryParse(s, out var v) ? new Version(v.Major, v.Minor, Math.Max(0, v.Build)) : null;
 
     /// <summary>The manifest only becomes an update if it is for this build's channel, strictly newer,
     /// served over https (or from the local machine), and signed by the real key. Anything else is
     /// silently no update.</summary>
     public static UpdateInfo Acceptable(UpdateInfo u)
     {
-        if (u == null || u.Channel != Channel || V(u.Version) is not { } uv || uv <= Current) return null;
+        if (u == null || u.Channel != Channel || ParseVersion(u.Version) is not { } uv || uv <= Current) return null;
         if (!u.Url.StartsWith("https://", StringComparison.OrdinalIgnoreCase)
             && !u.Url.StartsWith("http://127.0.0.1") && !u.Url.StartsWith("http://localhost")) return null;
         // The signature check runs last, after the cheap field checks.
@@ -98,7 +98,7 @@ public static class Updater
     public static bool Required(UpdateInfo u)
     {
         // A missing or unparsable min_version never makes an update required.
-        if (V(u.MinVersion) is not { } m) return false;
+        if (ParseVersion(u.MinVersion) is not { } m) return false;
         return Current < m;
     }
 
@@ -153,17 +153,17 @@ public static class Updater
             if (!Directory.Exists(StageRoot)) return null;
             // Highest version first. Folder names that don't parse sort as 0.0, last, and are then
             // skipped by the version check.
-            foreach (var dir in Directory.GetDirectories(StageRoot).OrderByDescending(d => V(Path.GetFileName(d)) ?? new Version())) 
+            foreach (var dir in Directory.GetDirectories(StageRoot).OrderByDescending(d => ParseVersion(Path.GetFileName(d)) ?? new Version())) 
             {
                 string exe = Path.Combine(dir, "BriteRiaClips.exe");
-                string man = Path.Combine(dir, "release.json");
-                if (!File.Exists(exe) || !File.Exists(man)) continue;
-                var j = JsonNode.Parse(File.ReadAllText(man));
+                string manifest = Path.Combine(dir, "release.json");
+                if (!File.Exists(exe) || !File.Exists(manifest)) continue;
+                var j = JsonNode.Parse(File.ReadAllText(manifest));
                 var u = new UpdateInfo((string)j["channel"], (string)j["version"], "", (long)j["size"],
                     (string)j["sha256"], (string)j["signature"], new Dictionary<string, string>(), null);
                 // The folder name only orders the search; the signed manifest's version is what
                 // must be newer.
-                if (u.Channel != Channel || V(u.Version) is not { } v || v <= Current) continue;
+                if (u.Channel != Channel || ParseVersion(u.Version) is not { } v || v <= Current) continue;
                 if (!Verify(u.Channel, u.Version, u.Size, u.Sha256, u.Signature) || !HashOk(exe, u)) continue;
                 return (u.Version, exe);
             }
@@ -187,7 +187,7 @@ public static class Updater
     /// the copy is swapped in. On failure the previous build is restored.</summary>
     public static bool Apply((string Version, string Exe) staged, string target, string publicKey, string channel, Action<string> fault = null)
     {
-        string old = target + ".old", neu = target + ".new";
+        string old = target + ".old", newCopy = target + ".new";
         bool moved = false;
         try
         {
@@ -211,10 +211,10 @@ public static class Updater
                 { Log.Warn($"update {staged.Version}: staged file changed since it was downloaded — not installed"); return false; }
                 // HashData read the stream to its end; rewind so the copy starts at byte zero.
                 fs.Position = 0;
-                TryDelete(neu);
+                TryDelete(newCopy);
                 // CreateNew throws if a ".new" file survived the delete above, and that exception
                 // is caught below.
-                using var dst = new FileStream(neu, FileMode.CreateNew, FileAccess.Write, FileShare.None);
+                using var dst = new FileStream(newCopy, FileMode.CreateNew, FileAccess.Write, FileShare.None);
                 fs.CopyTo(dst);
                 // Flush(true) pushes the copy to disk before the swap relies on it.
                 dst.Flush(true);
@@ -222,14 +222,14 @@ public static class Updater
             // Test hook: a caller can throw at each named step to exercise rollback.
             fault?.Invoke("copied");
             // Re-read the copy from disk rather than trusting the write.
-            if (!FileMatches(neu, u)) { Log.Warn($"update {staged.Version}: copy does not match — not installed"); TryDelete(neu); return false; }
+            if (!FileMatches(newCopy, u)) { Log.Warn($"update {staged.Version}: copy does not match — not installed"); TryDelete(newCopy); return false; }
             TryDelete(old);
             File.Move(target, old);
             // Set only after the move succeeds. Restore deletes whatever is at target, so setting
             // it earlier would remove the running build if this move failed.
             moved = true;
             fault?.Invoke("moved-old");
-            File.Move(neu, target);
+            File.Move(newCopy, target);
             fault?.Invoke("moved-new");
             // Throwing sends this through the catch, which restores the previous build.
             if (!FileMatches(target, u)) throw new IOException("installed file does not match");
@@ -242,7 +242,7 @@ public static class Updater
             Log.Error("update install failed", e);
             // Restore only when the running build was actually moved aside.
             if (moved) Restore(target, old);
-            TryDelete(neu);
+            TryDelete(newCopy);
             return false;
         }
     }
@@ -285,7 +285,7 @@ public static class Updater
         {
             if (!Directory.Exists(StageRoot)) return;
             foreach (string d in Directory.GetDirectories(StageRoot))
-                if (V(Path.GetFileName(d)) is not { } v || v <= Current) Directory.Delete(d, recursive: true);
+                if (ParseVersion(Path.GetFileName(d)) is not { } v || v <= Current) Directory.Delete(d, recursive: true);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { Log.Warn($"update cleanup: {e.Message}"); }
     }

@@ -126,9 +126,8 @@ public static class Watermark
     {
         // scale names this matrix bt601, while setparams keeps the clip's own name.
         var target = matrix == "bt470bg" ? "bt601" : "bt709";
-        var g = $"[{wmInput}:v]scale=-1:{h}:flags=lanczos,format=rgba,"
+        return $"[{wmInput}:v]scale=-1:{h}:flags=lanczos,format=rgba,"
                 + $"scale=out_color_matrix={target}:out_range=tv,format=yuva420p,setparams=colorspace={matrix}:range=tv[wm];";
-        return g;
     }
 
     // The clip's matrix, keyed by the source's own colour space.
@@ -169,8 +168,8 @@ public static class Watermark
             : width - 2 * (int)Math.Round(height * design.MarginX);
         // A long keeps h*maxWidth from overflowing. The division truncates, so the retry is never
         // taller than needed. If the retry renders nothing, the too-wide art is kept.
-        if (art.Item2 > maxWidth && maxWidth > 0
-            && MarkArt.Png(design, logo, line, (int)((long)h * maxWidth / art.Item2)) is { } smaller)
+        if (art.Width > maxWidth && maxWidth > 0
+            && MarkArt.Png(design, logo, line, (int)((long)h * maxWidth / art.Width)) is { } smaller)
             art = smaller;
 
         var (png, w, ph) = art;

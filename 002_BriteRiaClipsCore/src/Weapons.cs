@@ -135,10 +135,10 @@ public static partial class Weapons
         if (slash <= 0) return "";
         string rest = t[(slash + 1)..];
         // A '/' only counts when the text after it holds "SN", another slash or a digit.
-        if (!rest.Contains("SN") && rest.Count(ch => ch == '/') == 0 && !global::System.Text.RegularExpressions.Regex.IsMatch(rest, @"\d")) return "";
+        if (!rest.Contains("SN") && rest.Count(ch => ch == '/') == 0 && !Regex.IsMatch(rest, @"\d")) return "";
         // Runs of whitespace collapse to one space, and stray dots, dashes and underscores are
         // trimmed from the ends.
-        string prefix = global::System.Text.RegularExpressions.Regex.Replace(t[..slash], @"\s+", " ").Trim(' ', '.', '-', '_');
+        string prefix = Regex.Replace(t[..slash], @"\s+", " ").Trim(' ', '.', '-', '_');
         // The shape is a capital or digit, then 1–23 capitals, digits, spaces, dots or hyphens;
         // lowercase fails.
         return !NameShape().IsMatch(prefix) ? "" : Snap(prefix);
