@@ -149,10 +149,10 @@ public sealed class ClipVm : INotifyPropertyChanged
         if (Clip.Pending) PropertyChanged?.Invoke(this, new(nameof(PendingText)));
     }
 
-    /// <summary>Wired to the real label in App.</summary>
+    /// <summary>Wired to the real label in MainWindow.</summary>
     public static Func<Clip, string> PendingLabel = _ => Loc.T("clips.pending");
 
-    /// <summary>Wired to the real write-back in App.</summary>
+    /// <summary>Wired to the real write-back in MainWindow.</summary>
     public static Action<Clip, bool> SetFavourite = (c, on) => c.Favourite = on;
 
     public Visibility HeadshotVisible => Clip.Headshot ? Visibility.Visible : Visibility.Collapsed;

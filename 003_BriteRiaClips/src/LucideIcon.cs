@@ -196,7 +196,7 @@ public sealed class LucideIcon : Viewbox
         };
         // 18 is the outer size. Setting Width or Height on an instance overrides it, and the glyph
         // keeps its 24-unit proportions inside the Viewbox.
-        Width = Height = 18;                  // the reference's <Icon> size everywhere except the play glyph
+        Width = Height = 18;                  // the icon size everywhere except the play glyph
         Child = new Canvas { Width = 24, Height = 24, Children = { _path } };
         // The stroke follows Foreground, so restyling the host retints the glyph without touching
         // the shared geometry.

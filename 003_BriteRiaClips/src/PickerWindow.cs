@@ -11,8 +11,8 @@ using Rect = OpenCvSharp.Rect;
 
 namespace BriteRia.Clips;
 
-/// <summary>Configurazione del rilevamento in 4 step: 1) snapshot, 2) seleziona ROI, 3) aggiungi template, 4) Testa e Salva.
-/// Non tocca mai lo stato "live" di monitor.</summary>
+/// <summary>Detection setup in 4 steps: 1) snapshot, 2) select the ROI, 3) add templates, 4) Test and Save.
+/// Never touches the monitor's "live" state.</summary>
 public partial class PickerWindow : Window
 {
     /// <summary>
@@ -88,7 +88,7 @@ public partial class PickerWindow : Window
             }
             new Thread(Bg.Guard(() =>
             {
-                // Preso fuori dalla UI: una connessione bloccata non deve congelare la finestra.
+                // Taken off the UI thread: a stuck connection must not freeze the window.
                 var png = Ff.GrabMonitor(_s.Ffmpeg, idx);
                 // png may be null on failure. OnGrabbed touches controls, so it runs on the UI
                 // thread.
@@ -160,7 +160,7 @@ public partial class PickerWindow : Window
         Canvas.SetOverlays(overlays);
     }
 
-    // ── selezione su canvas ────────────────────────────────────────────────
+    // ── canvas selection ────────────────────────────────────────────────
     void OnSelect(Int32Rect r)
     {
         if (_img is null) return;
@@ -174,7 +174,7 @@ public partial class PickerWindow : Window
             Refresh();
             return;
         }
-        // Template: ritaglio, riscalato all'altezza di riferimento se la scala video è diversa.
+        // Template: a crop, rescaled to the reference height when the video scale differs.
         using var crop = new Mat(_img, new Rect(r.X, r.Y, r.Width, r.Height));
         if (crop.Empty()) return;
         string bundled = Path.Combine(Paths.Assets, "templates");
@@ -238,7 +238,7 @@ public partial class PickerWindow : Window
         using var gray = new Mat();
         Cv2.CvtColor(roi, gray, ColorConversionCodes.BGR2GRAY);
         var tpls = _templates.Select(Detector.LoadTemplate).ToList();
-        // Stesso pipeline del live: reticolo + conferma multi-frame + apprendimento.
+        // The same pipeline as live: grid + multi-frame confirmation + learning.
         var det = new Detector(tpls, _s.Threshold, ih, _refHeight,
             _scales.TryGetValue(ih.ToString(), out var seeded) ? seeded : null);
         Detection res = det.Detect(gray);

@@ -5,9 +5,9 @@ using BriteRia.Clips.Core;
 
 namespace BriteRia.Clips;
 
-/// <summary>Immagini da URL (caricate dal sito) con cache in memoria e scaricamento
-/// fuori dal thread UI. Il formato passa da OpenCV, che gestisce anche i formati WebP
-/// che WPF non decodifica da solo.</summary>
+/// <summary>Images from URLs (loaded from the site) with an in-memory cache and downloads
+/// off the UI thread. The format goes through OpenCV, which also handles the WebP images
+/// that WPF does not decode on its own.</summary>
 public static class RemoteImages
 {
     /// <summary>

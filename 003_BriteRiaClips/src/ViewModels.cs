@@ -28,7 +28,7 @@ internal sealed class TicketVm
         ? $"{CategoryText(Ticket.Category)} · {Fmt.When(d.LocalDateTime)}"
         : CategoryText(Ticket.Category);
 
-    /// <summary>Ikona zgłoszenia wg kategorii.</summary>
+    /// <summary>The ticket's icon by category.</summary>
     public static string IconOf(string category) => category switch
     {
         "bug" => "bug",
@@ -82,7 +82,7 @@ internal sealed class MessageVm
     public string When => m.CreatedAt is { } d ? Fmt.When(d.LocalDateTime) : "";
     public string Body => m.Body;
 
-    /// <summary>Wyrównanie: mowa BriteRia do lewej, własna wiadomość do prawej.</summary>
+    /// <summary>Alignment: BriteRia's messages on the left, the user's own on the right.</summary>
     public Thickness Indent => m.FromStaff ? new Thickness(0, 0, 56, 10) : new Thickness(56, 0, 0, 10);
 
     /// <summary>
