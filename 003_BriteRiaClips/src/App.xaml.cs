@@ -83,13 +83,13 @@ public partial class App : Application
             Process.GetCurrentProcess().PriorityClass = ProcessPriorityClass.AboveNormal;
         } catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException) {
         }
-        DispatcherUnhandledException += (_, ex) => {
-            Log.Error("uncaught (ui)", ex.Exception);
+        DispatcherUnhandledException += (_, args) => {
+            Log.Error("uncaught (ui)", args.Exception);
             // Log the UI exception and keep the app running.
-            ex.Handled = true;
+            args.Handled = true;
         };
-        AppDomain.CurrentDomain.UnhandledException += (_, ex) => Log.Error("uncaught", ex.ExceptionObject as Exception);
-        TaskScheduler.UnobservedTaskException += (_, ex) => Log.Error("uncaught (task)", ex.Exception);
+        AppDomain.CurrentDomain.UnhandledException += (_, args) => Log.Error("uncaught", args.ExceptionObject as Exception);
+        TaskScheduler.UnobservedTaskException += (_, args) => Log.Error("uncaught (task)", args.Exception);
         Log.Info($"start {Updater.Current} ({Updater.Channel})");
         if (!snapshot) {
             // A staged update is applied before any window exists; on success the new exe is

@@ -95,9 +95,9 @@ public partial class ClipsPage
 
     void FitWidth(Button b, TextBlock label, IEnumerable<string> texts)
     {
-        var src = VisualTreeHelper.GetDpi(this);
+        var dpi = VisualTreeHelper.GetDpi(this);
         var face = new Typeface(label.FontFamily, label.FontStyle, label.FontWeight, label.FontStretch);
-        var w = texts.Max(s => new FormattedText(s, Loc.Culture, FlowDirection.LeftToRight, face, label.FontSize, Brushes.White, src.PixelsPerDip).WidthIncludingTrailingWhitespace);
+        var w = texts.Max(s => new FormattedText(s, Loc.Culture, FlowDirection.LeftToRight, face, label.FontSize, Brushes.White, dpi.PixelsPerDip).WidthIncludingTrailingWhitespace);
         var chrome = b.Padding.Left + b.Padding.Right + b.BorderThickness.Left + b.BorderThickness.Right;
         b.Width = Math.Max(b.Width, Math.Ceiling(w + label.Margin.Left + 16 + chrome + 4));
     }

@@ -463,12 +463,9 @@ public partial class EditorPage : System.Windows.Controls.UserControl
         if (Bar.Position < _cur.In || AtEnd) SeekTo(_cur.In);
         if (_native != null) _native.Play(); else Player.Play();
         _playing = true;
-        var arm = _mix != null;
-        var pos = Position;
-        var now = Environment.TickCount64;
-        _armed = arm;
-        _armedAt = pos;
-        _armedTick = now;
+        _armed = _mix != null;
+        _armedAt = Position;
+        _armedTick = Environment.TickCount64;
         _tick.Start();
         PlayIcon.Kind = "pause";
         OverlayUi();
@@ -651,17 +648,17 @@ public partial class EditorPage : System.Windows.Controls.UserControl
 
     void NavUi()
     {
-        var multi = Browsing;
-        var count = multi ? _order.Count : _pieces.Count;
-        var pos = multi ? OrderIndex : _cur == null ? -1 : _pieces.IndexOf(_cur);
+        var browsing = Browsing;
+        var count = browsing ? _order.Count : _pieces.Count;
+        var pos = browsing ? OrderIndex : _cur == null ? -1 : _pieces.IndexOf(_cur);
         NavRow.Visibility = count > 1 ? Visibility.Visible : Visibility.Collapsed;
         if (count <= 1) return;
         NavTitle.Text = _cur?.Title ?? "";
         NavPos.Text = (pos < 0 ? "–" : (pos + 1).ToString(Loc.Culture)) + " / " + count.ToString(Loc.Culture);
-        PrevBtn.IsEnabled = !_busy && (multi ? Step(-1, out _) >= 0 : pos > 0);
-        NextBtn.IsEnabled = !_busy && (multi ? Step(1, out _) >= 0 : pos >= 0 && pos < count - 1);
-        var prev = Loc.T(multi ? "editor.prev_clip" : "editor.prev_piece");
-        var next = Loc.T(multi ? "editor.next_clip" : "editor.next_piece");
+        PrevBtn.IsEnabled = !_busy && (browsing ? Step(-1, out _) >= 0 : pos > 0);
+        NextBtn.IsEnabled = !_busy && (browsing ? Step(1, out _) >= 0 : pos >= 0 && pos < count - 1);
+        var prev = Loc.T(browsing ? "editor.prev_clip" : "editor.prev_piece");
+        var next = Loc.T(browsing ? "editor.next_clip" : "editor.next_piece");
         PrevBtn.ToolTip = prev + " (PageUp)";
         NextBtn.ToolTip = next + " (PageDown)";
         AutomationProperties.SetName(PrevBtn, prev);
@@ -788,10 +785,10 @@ public partial class EditorPage : System.Windows.Controls.UserControl
         if (_pieces.Count == 0 || _busy) return;
         Pause();
         var cuts = _pieces.Select(p => p.Cut).ToList();
-        var inLibrary = Path.GetDirectoryName(cuts[0].Clip.Path);
+        var firstDir = Path.GetDirectoryName(cuts[0].Clip.Path);
         // The montage goes next to the first piece when that folder exists, otherwise into the
         // library folder.
-        var dir = inLibrary != null && Directory.Exists(inLibrary) ? inLibrary : _win.Lib.Dir;
+        var dir = firstDir != null && Directory.Exists(firstDir) ? firstDir : _win.Lib.Dir;
         var outPath = Montage.AskPath(_win, dir, Loc.T("montage.file", DateTime.Now.ToString("yyyy-MM-dd HH-mm")));
         if (outPath == null) return;
         Busy(true, Loc.Plural("plural.montage_building", cuts.Count));

@@ -4,8 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using BriteRia.Clips.Core;
-using Menu = System.Windows.Controls.MenuItem;
-using MouseEvt = System.Windows.Input.MouseButtonEventArgs;
+using MenuItem = System.Windows.Controls.MenuItem;
 using UserControl = System.Windows.Controls.UserControl;
 
 namespace BriteRia.Clips;
@@ -151,7 +150,7 @@ public partial class ExportsPage : UserControl
 
     static void Play(ExportEntry e) => Links.OpenVideo(e.Path);
 
-    void OnOpen(object sender, MouseEvt e)
+    void OnOpen(object sender, MouseButtonEventArgs e)
     {
         if ((e.OriginalSource as FrameworkElement)?.DataContext is ExportVm row) Play(row.Entry);
     }
@@ -239,9 +238,9 @@ public partial class ExportsPage : UserControl
         cm.Items.Add(Item(Loc.T("clips.delete_n", list.Count), () => Delete(list)));
     }
 
-    static Menu Item(string header, Action act)
+    static MenuItem Item(string header, Action act)
     {
-        var m = new Menu { Header = header };
+        var m = new MenuItem { Header = header };
         m.Click += (_, _) => act();
         return m;
     }

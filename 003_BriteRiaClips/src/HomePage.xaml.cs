@@ -131,24 +131,24 @@ public partial class HomePage : UserControl
 
         // Any state other than failing or disconnected is treated as not yet linked and gets the
         // link prompt with its perks.
-        bool after = link.State == "failing";
+        bool failing = link.State == "failing";
         bool gone = link.State == "disconnected";
-        LinkHead.Kind = gone ? "unplug" : after ? "alert" : "link";
-        LinkHead.Text = Loc.T(gone ? "bradafen.gone_title" : after ? "bradafen.failing_title" : "bradafen.link_title");
+        LinkHead.Kind = gone ? "unplug" : failing ? "alert" : "link";
+        LinkHead.Text = Loc.T(gone ? "bradafen.gone_title" : failing ? "bradafen.failing_title" : "bradafen.link_title");
         // For the failing and disconnected states, a message from the link wins over the stock
         // text.
-        LinkText.Text = gone || after ? (link.Message ?? Loc.T(gone ? "bradafen.gone_text" : "bradafen.failing_text")) : Loc.T("bradafen.link_text");
+        LinkText.Text = gone || failing ? (link.Message ?? Loc.T(gone ? "bradafen.gone_text" : "bradafen.failing_text")) : Loc.T("bradafen.link_text");
 
-        if (!gone && !after)
+        if (!gone && !failing)
             foreach (var key in new[] { "bradafen.perk_rank", "bradafen.perk_wallet", "bradafen.perk_profile" })
                 LinkPerks.Children.Add(Perk(Loc.T(key)));
         LinkPerks.Visibility = LinkPerks.Children.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
 
-        LinkBox.Background = Res(after ? "SubFill" : "PointerTint");
-        LinkBox.BorderBrush = Res(after ? "SubEdge" : "PointerEdge");
-        LinkButton.Style = (Style)Application.Current.Resources[after ? "Ghost" : "Primary"];
+        LinkBox.Background = Res(failing ? "SubFill" : "PointerTint");
+        LinkBox.BorderBrush = Res(failing ? "SubEdge" : "PointerEdge");
+        LinkButton.Style = (Style)Application.Current.Resources[failing ? "Ghost" : "Primary"];
         LinkButtonIcon.Kind = gone ? "rotate-ccw" : "external";
-        LinkButtonText.Text = Loc.T(gone ? "bradafen.reconnect" : after ? "bradafen.open_account" : "bradafen.link_button");
+        LinkButtonText.Text = Loc.T(gone ? "bradafen.reconnect" : failing ? "bradafen.open_account" : "bradafen.link_button");
         string target = gone ? link.ReconnectTarget : link.LinkUrl;
         // An empty target hides the button; OnLinkClick checks for this again.
         LinkButton.Visibility = target.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -186,7 +186,7 @@ public partial class HomePage : UserControl
             ClipStats.Children.Add(Stat(Loc.T("profile.clips"), s.Clips.ToString("N0", Loc.Culture)));
             if (s.Kills > 0) ClipStats.Children.Add(Stat(Loc.T("summary.kills"), s.Kills.ToString("N0", Loc.Culture)));
             // Multikill counts are listed from the smallest kill count up.
-            foreach (var (kills, count) in s.Multikills.OrderBy(m => m.Item1))
+            foreach (var (kills, count) in s.Multikills.OrderBy(m => m.Size))
                 ClipStats.Children.Add(Stat(Tags.Name(Tags.For(kills)), count.ToString("N0", Loc.Culture)));
             if (_win.Lib.AssistsTotal is var assists && assists > 0)
                 ClipStats.Children.Add(Stat(Loc.T("profile.assists"), assists.ToString("N0", Loc.Culture)));
@@ -194,19 +194,19 @@ public partial class HomePage : UserControl
             // Blank parts are dropped, so a missing weapon leaves the distance with no dangling
             // separator.
             if (s.LongestMeters > 0) ClipStats.Children.Add(Stat(Loc.T("summary.longest"), string.Join(" · ", new[] { Loc.T("unit.meters", s.LongestMeters), s.LongestWeapon }.Where(x => x.Length > 0))));
-            if (s.Weapons.Count > 0) ClipStats.Children.Add(Stat(Loc.T("profile.top_weapon"), $"{s.Weapons[0].Item1} ×{s.Weapons[0].Item2}"));
+            if (s.Weapons.Count > 0) ClipStats.Children.Add(Stat(Loc.T("profile.top_weapon"), $"{s.Weapons[0].Name} ×{s.Weapons[0].Count}"));
             // Sessions holding only edits are not counted.
-            if (sessions.Count(x => x.Clips.Any(c2 => !SessionSummary.IsEdit(c2))) is var n && n > 0)
+            if (sessions.Count(x => x.Clips.Any(c => !SessionSummary.IsEdit(c))) is var n && n > 0)
                 ClipStats.Children.Add(Stat(Loc.T("profile.sessions"), n.ToString("N0", Loc.Culture)));
         }
         bool has = ClipStats.Children.Count > 0;
         ClipStatsBox.Visibility = has ? Visibility.Visible : Visibility.Collapsed;
         // keeps the panel up for a saved account when there are clip stats or
         // a link notice to show, even without a profile
-        bool linked = LinkBox.Visibility == Visibility.Visible;
+        bool linkNotice = LinkBox.Visibility == Visibility.Visible;
         // && binds tighter than ||, so the panel shows for any profile, or for a saved name with
         // clip stats or a link notice.
-        ProfilePanel.Visibility = _profile != null || (has || linked) && _profileName != null ? Visibility.Visible : Visibility.Collapsed;
+        ProfilePanel.Visibility = _profile != null || (has || linkNotice) && _profileName != null ? Visibility.Visible : Visibility.Collapsed;
     }
 
     // Code-behind tile so each icon loads through the shared cache.

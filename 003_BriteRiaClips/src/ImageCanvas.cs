@@ -49,7 +49,7 @@ public sealed class ImageCanvas : FrameworkElement
     /// Where the current view sits in the box: its rect, the scale onto it, and the
     /// (x, y, w, h) view it shows. Null when there is nothing to map.
     /// </summary>
-    private (Rect Box, double T, Int32Rect V)? Geometry()
+    private (Rect Box, double Scale, Int32Rect View)? Geometry()
     {
         if (_img is null) return null;
         Int32Rect v = _view ?? new(0, 0, _img.PixelWidth, _img.PixelHeight);

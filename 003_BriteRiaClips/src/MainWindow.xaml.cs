@@ -388,8 +388,7 @@ public partial class MainWindow : Window
         AccountRankLine();
         // First letter of the trimmed name, upper-cased, so " ana" gives "A". A blank name shows
         // "W".
-        var initial = string.IsNullOrWhiteSpace(name) ? "W" : name!.Trim()[..1].ToUpperInvariant();
-        AvatarLetter.Text = initial;
+        AvatarLetter.Text = string.IsNullOrWhiteSpace(name) ? "W" : name!.Trim()[..1].ToUpperInvariant();
         // The avatar is our server's copy of the Steam image; see RemoteImages.
         var url = account.SignedIn ? account.Player?.Avatar : null;
         // An unchanged URL keeps the current image and skips the load.
@@ -509,7 +508,7 @@ public partial class MainWindow : Window
 
     void OnSignedOut()
     {
-        ((object)Detection as SiteDetectionSource)?.Clear();
+        (Detection as SiteDetectionSource)?.Clear();
         AccountUi();
         SupportBadge.Visibility = Visibility.Collapsed;
         SupportView.Reset();
@@ -580,18 +579,18 @@ public partial class MainWindow : Window
         { IsBackground = true, Name = "account" }.Start();
     }
 
-    void TellDisconnected(BradafenLink? w)
+    void TellDisconnected(BradafenLink? link)
     {
         // Told only for the disconnected state, and only with no game or recording running.
-        if (w?.State != "disconnected" || _gameAlive || Ctl.Recording) return;
+        if (link?.State != "disconnected" || _gameAlive || Ctl.Recording) return;
         // Keyed on the disconnect time in round-trip format, so each disconnect is told once. With
         // no time the key is "?", so those all share one notice.
-        var since = w.Since?.ToString("O") ?? "?";
+        var since = link.Since?.ToString("O") ?? "?";
         if (S.BradafenNotifiedSince == since) return;
         S.BradafenNotifiedSince = since;
         S.Save();
-        var url = w.ReconnectTarget;
-        Notify(Loc.T("notify.bradafen_title"), w.Message ?? Loc.T("notify.bradafen_text"),
+        var url = link.ReconnectTarget;
+        Notify(Loc.T("notify.bradafen_title"), link.Message ?? Loc.T("notify.bradafen_text"),
             url.Length > 0 ? () => OpenBradafenLink(url) : null);
     }
 
@@ -818,8 +817,7 @@ public partial class MainWindow : Window
         {
             Go(i);
             await Task.Delay(1500);
-            var path = Path.Combine(dir, names[i] + ".png");
-            SaveSnapshot(path);
+            SaveSnapshot(Path.Combine(dir, names[i] + ".png"));
             if (i == 1)
             {
                 ClipsView.SnapshotSelect();
@@ -1085,7 +1083,7 @@ public partial class MainWindow : Window
             {
                 var r = DiskLimit.Enforce(s, lib,
                     () => PcBusy || WorkBusy,
-                    c => _editorClips.Contains(c.Id) || Finish.StateOf(c).Item1 != null || InCompress(c),
+                    c => _editorClips.Contains(c.Id) || Finish.StateOf(c).Progress != null || InCompress(c),
                     _limitFailed, ct);
                 // Other work got in the way: try again on the next tick.
                 if (WorkBusy) _limitDeferred = true;
@@ -1396,7 +1394,7 @@ public partial class MainWindow : Window
     volatile bool _updateBusy;
     bool _updateDismissed, _updateRequired;
     // Null when nothing is staged.
-    (string Tag, string Exe)? _staged;
+    (string Version, string Exe)? _staged;
 
     void StartUpdateChecks()
     {
@@ -1414,7 +1412,7 @@ public partial class MainWindow : Window
         // Versions not newer than this build, or already handled, are ignored.
         if (SnapshotMode || latest <= Updater.Current || latest == _latestSeen) return;
         // Already downloaded: do not ask the network about the release that is already in hand.
-        if (_staged is { } s && Version.TryParse(s.Tag, out var have) && have >= latest) return;
+        if (_staged is { } s && Version.TryParse(s.Version, out var have) && have >= latest) return;
         _latestSeen = latest;
         Log.Info($"site reports version {latest}: checking for the update now");
         CheckForUpdate(force: true);
@@ -1427,7 +1425,7 @@ public partial class MainWindow : Window
         if (_staged is { } staged)
         {
             ShowUpdateBar();
-            if (!PcBusy) TellUpdate(staged.Tag);
+            if (!PcBusy) TellUpdate(staged.Version);
             // A required update installs on its own only when nothing is running and the window is
             // hidden.
             if (_updateRequired && !PcBusy && !BackgroundBusy && !IsVisible)
@@ -1495,7 +1493,7 @@ public partial class MainWindow : Window
     {
         // Later hides only optional updates; a required one always comes back.
         if (_staged == null || (_updateDismissed && !_updateRequired)) return;
-        UpdateTitle.Text = Loc.T("update.available", _staged.Value.Tag);
+        UpdateTitle.Text = Loc.T("update.available", _staged.Value.Version);
         // A required update offers no Later.
         UpdateLaterBtn.Visibility = _updateRequired ? Visibility.Collapsed : Visibility.Visible;
         UpdateNotes.Visibility = UpdateNotes.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -1600,10 +1598,10 @@ public partial class MainWindow : Window
         var dropped = new List<string>();
         // Called with index uint.MaxValue, DragQueryFile returns how many files were dropped
         // instead of a name. The loop then reads names 0 to count minus one.
-        for (uint i = DragQueryFile(w, uint.MaxValue, null, 0), n = 0; n < i; n++)
+        for (uint count = DragQueryFile(w, uint.MaxValue, null, 0), i = 0; i < count; i++)
         {
             var sb = new StringBuilder(1024);
-            DragQueryFile(w, n, sb, (uint)sb.Capacity);
+            DragQueryFile(w, i, sb, (uint)sb.Capacity);
             dropped.Add(sb.ToString());
         }
         // This releases the drop handle, so it must come after every name has been read. The

@@ -153,7 +153,7 @@ public partial class SettingsPage : UserControl
         // Raised to true while refilling, so the SelectionChanged that the refill causes doesn't
         // run OnApply and save half-set values. It is restored rather than cleared, so a refill
         // during construction keeps the guard on.
-        var first = _loading; _loading = true;
+        var wasLoading = _loading; _loading = true;
         // An encoder with no display name is shown by its id.
         Fill(EncoderBox, [.. encs.Select(e => new Opt(EncNames.GetValueOrDefault(e, e), e))], _win.S.Encoder);
         var av1 = encs.Contains("av1_nvenc") || encs.Contains("av1_amf");
@@ -161,15 +161,15 @@ public partial class SettingsPage : UserControl
         // indexer throws.
         _fmt["small"].IsEnabled = av1;
         _fmt["small"].ToolTip = av1 ? null : Loc.T("settings.no_av1");
-        _loading = first;
+        _loading = wasLoading;
     }
     /// <summary>The device combos, refilled once the devices are listed — "" is the default, a saved name that is gone stays listed.</summary>
     void SetAudioDevices(List<string> names, List<string> mics)
     {
-        var first = _loading; _loading = true;
+        var wasLoading = _loading; _loading = true;
         Fill(DeviceBox, DeviceOpts(names, _win.S.AudioDevice), _win.S.AudioDevice);
         Fill(MicDeviceBox, DeviceOpts(mics, _win.S.MicDevice), _win.S.MicDevice);
-        _loading = first;
+        _loading = wasLoading;
     }
     /// <summary>
     /// The default device ("") comes first. A saved device missing from the list is appended so it
@@ -195,7 +195,7 @@ public partial class SettingsPage : UserControl
         // A ClipLength that isn't a preset key falls back to the custom BeforeS/AfterS.
         var (bf, af) = Settings.ClipLengths.GetValueOrDefault(s.ClipLength, (s.BeforeS, s.AfterS));
         LenHint.Text = Loc.T("settings.len.hint", bf, af);
-        FmtHint.Text = ClipTools.Formats.GetValueOrDefault(s.ClipFormat, ClipTools.Formats["original"]).Item2;
+        FmtHint.Text = ClipTools.Formats.GetValueOrDefault(s.ClipFormat, ClipTools.Formats["original"]).Hint;
         var ram = s.BufferMode == "ram";
         BufHint.Text = ram ? Loc.T("settings.buf.hint_ram") : Loc.T("settings.buf.hint_disk");
         BufDirRow.Visibility = ram ? Visibility.Collapsed : Visibility.Visible;
@@ -565,7 +565,7 @@ public partial class SettingsPage : UserControl
                 // No profile and no answer means the request failed. No profile with an answer
                 // falls through to creating one.
                 if (cur is null && !answered) { Dialog.Info(_win, Loc.T("publish.title"), Loc.T("publish.no_answer", error)); return; }
-                var recalibrated = Loc.T("publish.what", Loc.Plural("plural.template", s.Templates.Count), s.TemplateRefHeight,
+                var tuning = Loc.T("publish.what", Loc.Plural("plural.template", s.Templates.Count), s.TemplateRefHeight,
                     string.Join("; ", s.Roi.Select(v => v.ToString("0.###", Loc.Culture))),
                     s.Threshold, s.ConfirmFrames);
                 var heights = cur is null ? "" : (cur.MinHeight.HasValue || cur.MaxHeight.HasValue)
@@ -574,9 +574,9 @@ public partial class SettingsPage : UserControl
                 // With no profile, yes maps to 1 (create) and no to 0. Otherwise the index is 0
                 // cancel, 1 update, 2 new, with update preselected.
                 var target = cur is null
-                    ? Dialog.Ask(_win, Loc.T("publish.title"), Loc.T("publish.create_q", recalibrated), Loc.T("publish.create")) ? 1 : 0
+                    ? Dialog.Ask(_win, Loc.T("publish.title"), Loc.T("publish.create_q", tuning), Loc.T("publish.create")) ? 1 : 0
                     : Dialog.Choose(_win, Loc.T("publish.title"), Loc.T("publish.current", w, h, cur.Name, cur.Version,
-                        heights, cur.IsDefault ? Loc.T("publish.default_suffix") : "", recalibrated),
+                        heights, cur.IsDefault ? Loc.T("publish.default_suffix") : "", tuning),
                         [Loc.T("common.cancel"), Loc.T("publish.update", cur.Name), Loc.T("publish.new", h)], 1);
                 if (target is not (1 or 2)) return;
                 // Update keeps the current profile's name, height range and default flag. A new

@@ -57,13 +57,13 @@ public sealed class TrimBar : FrameworkElement
     /// <summary>
     /// At least 1, so the division in T stays finite before layout has given a width.
     /// </summary>
-    double Width0 => Math.Max(1, ActualWidth - Pad * 2);
-    double X(double t) => Pad + (_dur > 0 ? t / _dur : 0) * Width0;
+    double TrackWidth => Math.Max(1, ActualWidth - Pad * 2);
+    double X(double t) => Pad + (_dur > 0 ? t / _dur : 0) * TrackWidth;
     /// <summary>
     /// This is the inverse of X, clamped so presses in the padding map to 0 or to the duration.
     /// With width 216 and duration 100, x 108 gives 50.
     /// </summary>
-    double T(double x) => Math.Clamp((x - Pad) / Width0 * _dur, 0, _dur);
+    double T(double x) => Math.Clamp((x - Pad) / TrackWidth * _dur, 0, _dur);
 
     static Brush Res(string key) => (Brush)Application.Current.Resources[key];
 
@@ -74,7 +74,7 @@ public sealed class TrimBar : FrameworkElement
         // The transparent fill makes the whole element hit-testable, so presses on the padding or
         // on empty bar still reach the mouse handlers.
         dc.DrawRectangle(Brushes.Transparent, null, new Rect(0, 0, ActualWidth, h));
-        dc.DrawRoundedRectangle(Res("ControlFillHover"), null, new Rect(Pad, top, Width0, bar), 6, 6);
+        dc.DrawRoundedRectangle(Res("ControlFillHover"), null, new Rect(Pad, top, TrackWidth, bar), 6, 6);
         if (_dur <= 0) return;
 
         var kept = new Rect(X(_in), top, Math.Max(0, X(_out) - X(_in)), bar);
