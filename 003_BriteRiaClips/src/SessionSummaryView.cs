@@ -11,7 +11,7 @@ namespace BriteRia.Clips;
 /// you pick a match: the match stamp, its headline stats, and its montage buttons.</summary>
 public sealed class SessionSummaryView : Border
 {
-    static T Res<T>(string key) => (T)(object)Application.Current.Resources[key];
+    static T Res<T>(string key) => (T)Application.Current.Resources[key];
 
     readonly MainWindow _win;
     readonly TextBlock _title = new() { Style = Res<Style>("Title") };
@@ -64,7 +64,7 @@ public sealed class SessionSummaryView : Border
             // Each kind's value indexes this two-slot array, so Best and Full must cast to 0 and 1
             // or construction throws.
             _reels[(int)kind] = (button, text,
-                kind == Montage.Reel.Best ? Loc.T("summary.best_tip", 90) : Loc.T("summary.full_tip"));
+                kind == Montage.Reel.Best ? Loc.T("summary.best_tip", BestOf.MaxSeconds) : Loc.T("summary.full_tip"));
             buttons.Children.Add(button);
         }
         DockPanel.SetDock(buttons, Dock.Right);
@@ -115,10 +115,10 @@ public sealed class SessionSummaryView : Border
                 string.Join(" · ", new[] { Loc.T("unit.meters", sum.LongestMeters), sum.LongestWeapon }.Where(x => x.Length > 0))));
         if (sum.Multikills.Count > 0)
             _stats.Children.Add(Stat(Loc.T("summary.multikills"),
-                string.Join(" · ", sum.Multikills.Select(m => $"{Tags.Name(Tags.For(m.Item1))} ×{m.Item2}"))));
+                string.Join(" · ", sum.Multikills.Select(m => $"{Tags.Name(Tags.For(m.Size))} ×{m.Count}"))));
         if (sum.Weapons.Count > 0)
             _stats.Children.Add(Stat(Loc.T("summary.weapons"),
-                string.Join(" · ", sum.Weapons.Take(3).Select(w => $"{w.Item1} ×{w.Item2}"))));
+                string.Join(" · ", sum.Weapons.Take(3).Select(w => $"{w.Name} ×{w.Count}"))));
 
         // Only real kill clips whose file is still on disk count; edits and missing files alone
         // leave both buttons disabled.
@@ -151,14 +151,14 @@ public sealed class SessionSummaryView : Border
             var (button, label, tip) = _reels[(int)kind];
             // Running and Queued are matched on both kind and session id, so another match's build
             // never shows as building on this card.
-            var building = sid != null && Montage.Running is { } r && r.Item1 == kind && r.Item2 == sid;
-            var queued = sid != null && Montage.Queued is { } q && q.Item1 == kind && q.Item2 == sid;
+            var building = sid != null && Montage.Running is { } r && r.Kind == kind && r.SessionId == sid;
+            var queued = sid != null && Montage.Queued is { } q && q.Kind == kind && q.SessionId == sid;
 
             label.Text = building ? (kind == Montage.Reel.Best ? Loc.T("summary.best_building") : Loc.T("summary.full_building"))
                        : queued ? Loc.T("summary.best_wait") : Montage.Title(kind);
             // When both kinds match this session, Full is handled last and its status overwrites
             // Best's in the note.
-            if (building) status = Montage.Progress.Item2;
+            if (building) status = Montage.Progress.Text;
             else if (queued) status = kind == Montage.Reel.Best ? Loc.T("summary.best_queued") : Loc.T("summary.full_queued");
 
             // Disabled whenever any reel is building or queued, for any session, so only one reel

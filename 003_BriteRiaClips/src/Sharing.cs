@@ -74,12 +74,11 @@ public static class Sharing {
                         // done0 is fixed per clip because progress posts run later. For example,
                         // the 2nd of 3 clips at f = 0.5 shows 100·1.5/3 = 50%.
                         int done0 = done;
-                        var s0 = s; var c0 = c; bool low0 = low;
                         var prog = progress == null ? null : (Action<double>)(f => disp.BeginInvoke(new Action(() => {
                             progress(100.0 * (done0 + f) / toMake.Count);
                             status(Loc.T("clips.copy_marking", done0 + 1, toMake.Count, f * 100));
                         })));
-                        var mp = MarkedCopy.Make(s0, c0, low0, progress: prog);
+                        var mp = MarkedCopy.Make(s, c, low, progress: prog);
                         if (mp != null) paths.Add(mp); else failed++;
                     } catch (Exception ex) { Log.Error($"marked copy of {Path.GetFileName(c.Path)} failed", ex); failed++; }
                     // Only clips counted in toMake advance the count, so progress agrees with its
@@ -172,11 +171,9 @@ public static class Sharing {
                     // The bar is added when watermarking is on, and always for vertical output.
                     // Otherwise it is added only if the clip isn't watermarked yet.
                     bool bar = s.Watermark && (kind.Vertical || !job.Clip.Watermarked);
-                    var s0 = s; var src = job.Clip.Path; var dest0 = dest; var kind0 = kind; var bar0 = bar;
-                    double in0 = job.In; double? len0 = job.Length; var pick = job.Pick; bool low0 = low;
                     // This value is read afresh for each job rather than once per run.
                     bool money = s.VerticalMoney;
-                    var (ok, err) = Export.Make(s0, src, dest0, kind0, bar0, in0, len0, pick, low0,
+                    var (ok, err) = Export.Make(s, job.Clip.Path, dest, kind, bar, job.In, job.Length, job.Pick, low,
                         progress: v => disp.BeginInvoke(new Action(() => {
                             // Worked example: job idx 2 of 4 at v = 0.5 gives 100·2.5/4 = 62.5%.
                             progress(100.0 * (idx + v) / jobs.Count);

@@ -6,7 +6,7 @@ using BriteRia.Clips.Core;
 
 namespace BriteRia.Clips;
 
-/// <summary>Hjälp → Support page. One ticket → one conversation with the home base; the page
+/// <summary>Help → Support page. One ticket → one conversation with the home base; the page
 /// is the client half: load the list, show a thread (opening it marks it read — the sidebar
 /// link's red dot counts the unread ones), reply, and compose a new ticket.</summary>
 public partial class SupportPage : UserControl
@@ -242,7 +242,7 @@ public partial class SupportPage : UserControl
         if (_sending || _win.Account.Token is not { } token) return;
         string subject = SubjectBox.Text.Trim(), body = BodyBox.Text.Trim();
         // At least 3 characters after trimming.
-        if (subject.Length < 3) { Status(NewStatus, Loc.T("support.err.subject"), true); SubjectBox.Focus(); return; }
+        if (subject.Length < Support.SubjectMin) { Status(NewStatus, Loc.T("support.err.subject"), true); SubjectBox.Focus(); return; }
         if (body.Length == 0) { Status(NewStatus, Loc.T("support.err.body"), true); BodyBox.Focus(); return; }
 
         // Category and checkbox are read here on the UI thread; the worker thread must not touch
@@ -273,7 +273,7 @@ public partial class SupportPage : UserControl
         {
             // The tail is read HERE, not on the click: the last 512 KiB off a live log is
             // cheap, the whole file isn't.
-            string? log = attach ? Support.LogTail(null, 524288) : null;
+            string? log = attach ? Support.LogTail(null, Support.MaxLogBytes) : null;
             var (r, t) = _win.Api.CreateTicket(token, category, subject, body, log, Support.SystemLine());
             Dispatcher.BeginInvoke(() => Created(r, t));
         })) { IsBackground = true, Name = "support-send" }.Start();
