@@ -123,27 +123,27 @@ public sealed class FragmentRing
         lock (_gate) { window = _frags.ToList(); foreach (var f in window) if (f.Path is string p) Ref(p); }
         try
         {
-        int from = 0;
-        for (int i = 0; i < window.Count; i++) if (window[i].T <= start) from = i;
-        // A fragment starting exactly at end is left out.
-        var keep = window.Skip(from).Where(f => f.T < end).ToList();
-        var init = _init;
-        if (init.Length == 0 || keep.Count == 0) return null;
-        double? moofT = null;
-        using (var fs = File.Create(dst))
-        {
-            fs.Write(init);
-            for (int i = 0; i < keep.Count; i++)
+            int from = 0;
+            for (int i = 0; i < window.Count; i++) if (window[i].T <= start) from = i;
+            // A fragment starting exactly at end is left out.
+            var keep = window.Skip(from).Where(f => f.T < end).ToList();
+            var init = _init;
+            if (init.Length == 0 || keep.Count == 0) return null;
+            double? moofT = null;
+            using (var fs = File.Create(dst))
             {
-                var data = keep[i].Data ?? File.ReadAllBytes(keep[i].Path!);
-                if (i == 0) moofT = Mp4Boxes.StartTime(init, data);
-                fs.Write(data);
+                fs.Write(init);
+                for (int i = 0; i < keep.Count; i++)
+                {
+                    var data = keep[i].Data ?? File.ReadAllBytes(keep[i].Path!);
+                    if (i == 0) moofT = Mp4Boxes.StartTime(init, data);
+                    fs.Write(data);
+                }
+
             }
 
-        }
-
-        // First can be earlier than start because writing begins at a keyframe.
-        return (keep[0].T, moofT);
+            // First can be earlier than start because writing begins at a keyframe.
+            return (keep[0].T, moofT);
         }
         finally { foreach (var f in window) if (f.Path is string p) Unref(p); }
     }
