@@ -27,7 +27,7 @@ public static class Montage
 
     /// <summary>What <paramref name="kind"/> of reel cuts out of <paramref name="sess"/>.</summary>
     public static List<Cut> Cuts(Reel kind, Session sess)
-        => kind == Reel.Best ? BestOf.Pick(sess, BestOf.MaxSeconds) : FullSession.Pick(sess);
+        => kind == Reel.Best ? BestOf.Pick(sess) : FullSession.Pick(sess);
 
     public static string Title(Reel kind)
         => kind == Reel.Best ? Loc.T("summary.best") : Loc.T("summary.full");
